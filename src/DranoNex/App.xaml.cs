@@ -1,0 +1,14 @@
+using Microsoft.Maui.Controls;
+
+namespace DranoNex
+{
+    public partial class App : Application
+    {
+        public App()
+        {
+            InitializeComponent();
+            // The app starts on MainPage, not inside a NavigationPage.
+            MainPage = new MainPage();
+        }
+    }
+}
