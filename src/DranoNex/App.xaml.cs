@@ -9,6 +9,7 @@ namespace DranoNex
             InitializeComponent();
             // The app starts on MainPage, not inside a NavigationPage.
             MainPage = new MainPage();
+            Services.AdminGate.Current.Host = (ContentPage)MainPage;
         }
     }
 }

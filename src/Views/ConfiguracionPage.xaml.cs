@@ -1,5 +1,4 @@
 using Sistemainventario.Data;
-using Sistemainventario.Services;
 using Sistemainventario.Helpers;
 
 namespace Sistemainventario.Views;

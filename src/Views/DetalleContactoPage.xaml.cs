@@ -1,6 +1,5 @@
 using Sistemainventario.Data;
 using Sistemainventario.Models;
-using Sistemainventario.Services;
 
 namespace Sistemainventario.Views
 {
