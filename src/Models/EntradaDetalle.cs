@@ -1,0 +1,19 @@
+using SQLite;
+
+namespace Sistemainventario.Models;
+
+public class EntradaDetalle
+{
+    [PrimaryKey, AutoIncrement]
+    public int Id { get; set; }
+    public int EntradaId { get; set; }
+    public int ProductoId { get; set; }
+    public string? CodigoProducto { get; set; }
+    public string? NombreProducto { get; set; }
+    public decimal CostoCaja { get; set; }
+    public double PiezasPorCaja { get; set; }
+    public double Cantidad { get; set; }
+    public double UnidadesSueltas { get; set; }
+    public decimal Subtotal { get; set; }
+    public double TotalPiezas => (Cantidad * PiezasPorCaja) + UnidadesSueltas;
+}
