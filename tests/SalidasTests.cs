@@ -140,6 +140,11 @@ public class SalidasTests
             Assert.Equal(("VTA-0001", "Juan Pérez", "Pagada"), (hoja.Cell(2, 1).GetString(), hoja.Cell(2, 3).GetString(), hoja.Cell(2, 7).GetString()));
             Assert.Equal((300.0, 240.0, 0.0), (hoja.Cell(2, 4).GetDouble(), hoja.Cell(2, 5).GetDouble(), hoja.Cell(2, 6).GetDouble()));
         }
+
+        // Vista de devoluciones: su botón abre el detalle de la venta original
+        h.Pick("PickerTipoMovimiento", "Devoluciones");
+        h.RowClick("ListaDevolucionesSalidaGrid", 0, "Detalles");
+        Assert.Equal("Folio: VTA-0001", h.Find<Label>("LblFolio").Text);
     }
 
     [Fact]

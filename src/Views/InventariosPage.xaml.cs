@@ -154,10 +154,10 @@ namespace Sistemainventario.Views
 
             if (Application.Current?.MainPage != null)
             {
-                // The list is reloaded when the modal push finishes, so it may be reloaded before
-                // the user has finished on the add page.
-                await Application.Current.MainPage.Navigation.PushModalAsync(new AgregarInventarioPage(_database, almacenSeleccionado));
-                await CargarInventarioPorAlmacen(almacenSeleccionado.Id);
+                // The list is reloaded when the add page closes.
+                var pagina = new AgregarInventarioPage(_database, almacenSeleccionado);
+                pagina.Disappearing += async (s, args) => await CargarInventarioPorAlmacen(almacenSeleccionado.Id);
+                await Application.Current.MainPage.Navigation.PushModalAsync(pagina);
             }
         }
 

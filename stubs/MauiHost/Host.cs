@@ -3,7 +3,6 @@
 using System.Collections;
 using System.Reflection;
 using System.Reflection.Emit;
-using Label = Microsoft.Maui.Controls.Label;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -11,6 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Handlers;
 using Microsoft.Maui.Platform;
+using Label = Microsoft.Maui.Controls.Label;
 
 namespace MauiHost;
 
@@ -19,9 +19,9 @@ public sealed class Host : IDisposable
     const BindingFlags Internal = BindingFlags.Instance | BindingFlags.NonPublic;
     static readonly TimeSpan PumpTimeout = TimeSpan.FromSeconds(120);
     static Host? running;
+    internal static bool KeepFolders;
 
     readonly PumpContext pump = new();
-    readonly SynchronizationContext? oldContext = SynchronizationContext.Current;
     readonly TextWriter oldOut = Console.Out;
     readonly string? oldDocs = Environment.GetEnvironmentVariable("XDG_DOCUMENTS_DIR");
     Window window = null!;
@@ -46,8 +46,12 @@ public sealed class Host : IDisposable
     string NewDir()
     {
         var d = Directory.CreateTempSubdirectory("mauihost-").FullName;
-        // Kept until the process ends: a test may start again on the same data folder.
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(d, true); } catch (IOException) { } };
+        // Kept until the process ends (a test may start again on the same data folder); the typed-command
+        // program keeps them, so what it saved stays.
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            if (!KeepFolders) try { Directory.Delete(d, true); } catch (IOException) { }
+        };
         return d;
     }
 
@@ -68,11 +72,10 @@ public sealed class Host : IDisposable
         return h;
     }
 
-    void Boot(Func<MauiApp> create)
+    void Boot(Func<MauiApp> create) => Act(() =>
     {
         Console.SetOut(new LogWriter(oldOut, Log));
         Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", DocumentsDir);   // SpecialFolder.MyDocuments on Linux
-        SynchronizationContext.SetSynchronizationContext(pump);
         DispatcherProvider.SetCurrent(new InlineDispatcherProvider());
         const BindingFlags S = BindingFlags.Static | BindingFlags.NonPublic;
         typeof(MainThread).GetMethod("SetCustomImplementation", S)!
@@ -90,8 +93,7 @@ public sealed class Host : IDisposable
         window.ToHandler(context);
         ((IWindow)window).Created();
         ((IWindow)window).Activated();
-        Pump();
-    }
+    });
 
     // Runs queued continuations until no async work is left.
     void Pump()
@@ -100,12 +102,23 @@ public sealed class Host : IDisposable
             throw new TimeoutException($"the program's async work did not finish within {PumpTimeout.TotalSeconds} s");
     }
 
-    void Act(Action a) { a(); Pump(); }
+    // The program's code runs on the pump's context only while acting, so a test blocking on a task between
+    // actions does not wait for a pump that no one runs.
+    void Act(Action a)
+    {
+        var old = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(pump);
+        using var mark = pump.Enter();
+        try { a(); Pump(); }
+        finally { SynchronizationContext.SetSynchronizationContext(old); }
+    }
 
     // What a person answers to an alert: yes, unless `answer no` was given for the next confirm.
     internal Task<bool> Alert(AlertArguments a)
     {
-        Console.WriteLine($"[alert] {a.Title}: {a.Message}");
+        var line = $"[alert] {a.Title}: {a.Message}";
+        oldOut.WriteLine(line);
+        Log.Add(line);      // one entry, even when the message spans lines
         if (a.Accept is null) return Task.FromResult(false);
         var yes = !answerNo;
         answerNo = false;
@@ -388,7 +401,6 @@ public sealed class Host : IDisposable
         if (running == this) running = null;
         Console.SetOut(oldOut);
         Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", oldDocs);
-        SynchronizationContext.SetSynchronizationContext(oldContext);
     }
 }
 
@@ -460,24 +472,44 @@ sealed class InlineDispatcherProvider : IDispatcherProvider
     }
 }
 
-// Async void handlers call OperationStarted/Completed; continuations are posted. Pump until both are done.
+// Async void handlers call OperationStarted/Completed; continuations are posted. Work the program starts on the thread
+// pool (not awaited by any handler, e.g. a load started from a constructor) carries this context's marker in its
+// ExecutionContext and is counted while it runs. Pump until all of it is done.
 sealed class PumpContext : SynchronizationContext
 {
+    static readonly AsyncLocal<PumpContext?> Marker = new(a =>
+    {
+        if (!a.ThreadContextChanged) return;
+        if (a.CurrentValue is { } now && a.PreviousValue is null) Interlocked.Increment(ref now.running);
+        else if (a.PreviousValue is { } before && a.CurrentValue is null) Interlocked.Decrement(ref before.running);
+    });
     readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback, object?)> queue = new();
-    int pending;
+    int pending, running;
     public override void Post(SendOrPostCallback d, object? s) => queue.Add((d, s));
     public override void OperationStarted() => Interlocked.Increment(ref pending);
     public override void OperationCompleted() => Interlocked.Decrement(ref pending);
     public override SynchronizationContext CreateCopy() => this;
+
+    // Marks the work started from now on (until the returned scope ends) as this program's.
+    public IDisposable Enter()
+    {
+        Marker.Value = this;
+        return new Scope();
+    }
+    sealed class Scope : IDisposable { public void Dispose() => Marker.Value = null; }
+
+    bool Busy => Volatile.Read(ref pending) > 0 || Volatile.Read(ref running) > 0 || queue.Count > 0
+        || ThreadPool.PendingWorkItemCount > 0;
+
     public bool Pump(TimeSpan timeout)
     {
         var end = DateTime.UtcNow + timeout;
-        while (Volatile.Read(ref pending) > 0 || queue.Count > 0)
+        while (true)
         {
+            if (queue.TryTake(out var work, Busy ? 20 : 5)) { work.Item1(work.Item2); continue; }
+            if (!Busy) return true;
             if (DateTime.UtcNow > end) return false;
-            if (queue.TryTake(out var work, 50)) work.Item1(work.Item2);
         }
-        return true;
     }
 }
 

@@ -17,7 +17,9 @@ public static class Program
         }
         var i = Array.IndexOf(args, "--data");
         var data = i >= 0 && i + 1 < args.Length ? Path.GetFullPath(args[i + 1]) : null;
+        Host.KeepFolders = true;
         using var host = Host.Start(args[0], data);
+        Console.WriteLine($"[start] {args[0]} data={host.DataDir} documents={host.DocumentsDir}");
         string? line;
         while ((line = Console.ReadLine()) is not null && line.Trim() != "quit")
         {

@@ -12,13 +12,14 @@ public sealed class FileSavePicker
     public IDictionary<string, IList<string>> FileTypeChoices { get; } = new Dictionary<string, IList<string>>();
     public string SuggestedFileName { get; set; } = "";
 
-    // Sin diálogo: Documentos + nombre sugerido + primera extensión
+    // Sin diálogo: Documentos + nombre sugerido + primera extensión (si el nombre no la lleva ya)
     public Task<StorageFile?> PickSaveFileAsync()
     {
         string carpeta = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
         Directory.CreateDirectory(carpeta);
         string extension = FileTypeChoices.Values.SelectMany(e => e).FirstOrDefault() ?? "";
-        string ruta = System.IO.Path.Combine(carpeta, SuggestedFileName + extension);
+        string nombre = SuggestedFileName.EndsWith(extension, StringComparison.OrdinalIgnoreCase) ? SuggestedFileName : SuggestedFileName + extension;
+        string ruta = System.IO.Path.Combine(carpeta, nombre);
         Console.WriteLine($"[saved] {ruta}");
         return Task.FromResult<StorageFile?>(new StorageFile(ruta));
     }
