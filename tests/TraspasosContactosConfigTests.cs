@@ -14,7 +14,8 @@ public class TraspasosContactosConfigTests
 {
     static Database Db(Host h) => (Database)typeof(MainDashboardPage).GetField("_database", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(h.CurrentPage)!;
 
-    static T Esperar<T>(Task<T> t) => Task.Run(() => t).Result;
+    // Fuera del contexto del host, para que sus continuaciones no esperen al bombeo.
+    static T Esperar<T>(Func<Task<T>> f) => Task.Run(f).Result;
 
     static void Preparar(Func<Task> accion) => Task.Run(accion).Wait();
 
@@ -56,7 +57,6 @@ public class TraspasosContactosConfigTests
         Assert.Equal(2, Filas<ItemNotaUI>(h, "ListaNota").Single().Cantidad);
         h.RowType("ListaNota", 0, "TxtCajas", cajas);
         h.Click("Guardar Traspaso");
-        h.Tap("MenuTraspasos");
     }
 
     [Fact]
@@ -71,15 +71,15 @@ public class TraspasosContactosConfigTests
         Assert.StartsWith("TRS-", t.FolioInterno);
 
         h.RowClick("ListaTraspasos", 0, "Aprobar");
-        Assert.Equal(2, Esperar(db.GetInventarioItemAsync(norte, aceite))!.StockPaquetes);
-        Assert.Equal(3, Esperar(db.GetInventarioItemAsync(sur, aceite))!.StockPaquetes);
+        Assert.Equal(2, Esperar(() => db.GetInventarioItemAsync(norte, aceite))!.StockPaquetes);
+        Assert.Equal(3, Esperar(() => db.GetInventarioItemAsync(sur, aceite))!.StockPaquetes);
         h.RowClick("ListaTraspasos", 0, "Aprobar");
         Assert.True(Alerta(h, "Aviso: Este traspaso ya se encuentra Aprobado"));
 
         NuevoTraspaso(h, "1");
         h.RowClick("ListaTraspasos", 1, "Cancelar");
         Assert.Equal(new[] { "Aprobado", "Cancelado" }, Filas<Traspaso>(h, "ListaTraspasos").Select(x => x.Estado));
-        Assert.Equal(2, Esperar(db.GetInventarioItemAsync(norte, aceite))!.StockPaquetes);
+        Assert.Equal(2, Esperar(() => db.GetInventarioItemAsync(norte, aceite))!.StockPaquetes);
 
         h.Type("TxtBuscarFolio", "0002");
         Assert.Equal("Cancelado", Filas<Traspaso>(h, "ListaTraspasos").Single().Estado);
@@ -122,7 +122,7 @@ public class TraspasosContactosConfigTests
         h.Click("Guardar Traspaso");
         Assert.True(Alerta(h, "Stock Insuficiente:"));
         Assert.IsType<NuevoTraspasoPage>(h.CurrentPage);
-        Assert.Empty(Esperar(db.GetTraspasosAsync()));
+        Assert.Empty(Esperar(() => db.GetTraspasosAsync()));
     }
 
     // ---- Clientes y proveedores (job 11) ----
@@ -153,7 +153,7 @@ public class TraspasosContactosConfigTests
         Assert.Equal(("Editar Cliente", "Juan Pérez"), (h.Find<Label>("LblTituloFormulario").Text, h.Find<Entry>("TxtFormNombre").Text));
         h.Type("TxtFormTelefono", "555-999");
         h.Click("Guardar");
-        Assert.Equal("555-999", Esperar(db.GetClientesAsync()).Single(c => c.Nombre == "Juan Pérez").Telefono);
+        Assert.Equal("555-999", Esperar(() => db.GetClientesAsync()).Single(c => c.Nombre == "Juan Pérez").Telefono);
 
         h.Type("TxtBuscarNombre", "999");
         Assert.Equal("Juan Pérez", Filas<Cliente>(h, "ListaClientes").Single().Nombre);
@@ -196,7 +196,7 @@ public class TraspasosContactosConfigTests
         Preparar(() => db.SaveEntradaAsync(new Entrada { FolioInterno = "ENT-0001", Proveedor = "Distribuidora Sur", Fecha = DateTime.Now, Total = 900, SaldoPendiente = 900, Estado = "Aprobada" }));
         h.RowClick("ListaProveedores", 0, "Eliminar");
         Assert.True(Alerta(h, "Acción Denegada: No puedes eliminar a Distribuidora Sur"));
-        Assert.Single(Esperar(db.GetProveedoresAsync()));
+        Assert.Single(Esperar(() => db.GetProveedoresAsync()));
 
         h.RowClick("ListaProveedores", 0, "Ver");
         Assert.Equal("Detalle del Proveedor", h.Find<Label>("LblTitulo").Text);

@@ -58,7 +58,9 @@ public partial class TraspasosPage : ContentView
         if (Application.Current?.MainPage != null)
         {
             // Reemplazamos la navegación directa por un Modal
-            await Application.Current.MainPage.Navigation.PushModalAsync(new NuevoTraspasoPage(_database));
+            var nuevoTraspasoPage = new NuevoTraspasoPage(_database);
+            nuevoTraspasoPage.Disappearing += async (s, args) => await CargarTraspasos();
+            await Application.Current.MainPage.Navigation.PushModalAsync(nuevoTraspasoPage);
         }
     }
 
