@@ -139,12 +139,9 @@ public class EntradasTests
         h.RowClick("ListaEntradasGrid", 0, "Devolver");
         Assert.StartsWith("[alert] Aviso: Solo puedes realizar devoluciones", h.Log.Last());
         h.RowClick("ListaEntradasGrid", 0, "Aprobar");
-        File.AppendAllText("/tmp/compras-trace.txt", "A " + SynchronizationContext.Current?.GetType() + "\n");
         Assert.Equal(5, Cajas(db, almacenId, aceiteId));
-        File.AppendAllText("/tmp/compras-trace.txt", "B\n");
 
         h.RowClick("ListaEntradasGrid", 0, "Devolver");
-        File.AppendAllText("/tmp/compras-trace.txt", "C\n");
         Assert.IsType<NuevaDevolucionPage>(h.CurrentPage);
         Assert.Equal("Proveedor: Distribuidora Sur", h.Find<Label>("LblDatosProveedor").Text);
         // Más de lo comprado (3 cajas)
