@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text;
 using ClosedXML.Excel;
 using MauiHost;
@@ -6,6 +5,7 @@ using Sistemainventario.Data;
 using Sistemainventario.Models;
 using Sistemainventario.Views;
 using Xunit;
+using static Tests.Start;
 
 namespace Tests;
 
@@ -17,30 +17,26 @@ public class EntradasTests
     static (Host h, Database db, int almacenId, int aceiteId) Preparar()
     {
         var h = Start.LoggedIn();
-        var db = (Database)typeof(MainDashboardPage).GetField("_database", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(h.CurrentPage)!;
+        var db = Db(h);
         var almacen = new Almacen { Nombre = "Central" };
         var aceite = new Producto { Codigo = "A-01", Nombre = "Aceite", Contenido = 12, PrecioCompra = 120, Proveedor = "Distribuidora Sur" };
         var bolsa = new Producto { Codigo = "B-01", Nombre = "Bolsa", Contenido = 10, PrecioCompra = 50, Proveedor = "Otro" };
         var cafe = new Producto { Codigo = "C-01", Nombre = "Café", Contenido = 6, PrecioCompra = 90, Proveedor = "Distribuidora Sur" };
-        Task.Run(async () =>
+        Guardar(async () =>
         {
             await db.SaveAlmacenAsync(almacen);
             foreach (var p in new[] { aceite, bolsa, cafe }) await db.SaveProductoAsync(p);
             await db.SaveInventarioItemAsync(new InventarioItem { AlmacenId = almacen.Id, ProductoId = aceite.Id, StockPaquetes = 2 });
             await db.SaveInventarioItemAsync(new InventarioItem { AlmacenId = almacen.Id, ProductoId = bolsa.Id });
             await db.SaveProveedorAsync(new Proveedor { Nombre = "Distribuidora Sur" });
-        }).Wait();
+        });
         h.Tap("MenuEntradas");
         return (h, db, almacen.Id, aceite.Id);
     }
 
-    static T Esperar<T>(Task<T> t) => Task.Run(() => t).Result;
-
     static double Cajas(Database db, int almacenId, int productoId) => Esperar(db.GetInventarioItemAsync(almacenId, productoId))!.StockPaquetes;
 
     static List<Entrada> Notas(Database db, int almacenId) => Esperar(db.GetEntradasPorAlmacenAsync(almacenId)).OrderBy(e => e.Id).ToList();
-
-    static string Guardado(Host h) => h.Log.Last(l => l.StartsWith("[saved] "))["[saved] ".Length..];
 
     // Nueva nota: proveedor de las sugerencias, Aceite arrastrado dos veces, luego cajas y piezas.
     static void Comprar(Host h, string cajas, string piezas)

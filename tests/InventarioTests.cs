@@ -1,27 +1,16 @@
-using System.Reflection;
 using ClosedXML.Excel;
 using MauiHost;
 using Sistemainventario.Data;
 using Sistemainventario.Models;
 using Sistemainventario.Views;
 using Xunit;
+using static Tests.Start;
 
 namespace Tests;
 
 // Trabajos 5 a 7: almacenes, productos e inventario, desde el arranque del programa.
 public class InventarioTests
 {
-    static Database Db(Host h) =>
-        (Database)typeof(MainDashboardPage).GetField("_database", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(h.CurrentPage)!;
-
-    static T Esperar<T>(Task<T> t) => Task.Run(() => t).Result;
-
-    static void Guardar(Func<Task> accion) => Task.Run(accion).Wait();
-
-    static List<T> Filas<T>(Host h, string lista) => h.Find<CollectionView>(lista).ItemsSource.Cast<T>().ToList();
-
-    static string Guardado(Host h) => h.Log.Last(l => l.StartsWith("[saved] "))["[saved] ".Length..];
-
     // Un almacén y dos productos guardados por la Database del programa.
     static (Host h, Database db, Almacen almacen, Producto aceite, Producto bolsa) Preparar()
     {

@@ -5,6 +5,7 @@ using Sistemainventario.Data;
 using Sistemainventario.Models;
 using Sistemainventario.Views;
 using Xunit;
+using static Tests.Start;
 
 namespace Tests;
 
@@ -15,11 +16,11 @@ public class SalidasTests
     static (Host h, Database db, int almacenId, int productoId) Preparar()
     {
         var h = Start.LoggedIn();
-        var db = new Database(Path.Combine(h.DataDir, "inventario.db3"));
+        var db = Db(h);
         var almacen = new Almacen { Nombre = "Central" };
         var refresco = new Producto { Codigo = "R-01", Nombre = "Refresco", Contenido = 12, PrecioVentaCaja = 120, PrecioVentaUnidad = 12 };
         var galleta = new Producto { Codigo = "G-01", Nombre = "Galleta", Contenido = 10, PrecioVentaCaja = 50, PrecioVentaUnidad = 6 };
-        Task.Run(async () =>
+        Guardar(async () =>
         {
             await db.SaveAlmacenAsync(almacen);
             await db.SaveProductoAsync(refresco);
@@ -27,12 +28,10 @@ public class SalidasTests
             await db.SaveInventarioItemAsync(new InventarioItem { AlmacenId = almacen.Id, ProductoId = refresco.Id, StockPaquetes = 5, StockPiezas = 3 });
             await db.SaveInventarioItemAsync(new InventarioItem { AlmacenId = almacen.Id, ProductoId = galleta.Id });
             await db.SaveClienteAsync(new Cliente { Nombre = "Juan Pérez", Direccion = "Calle 1", Telefono = "555" });
-        }).Wait();
+        });
         h.Tap("MenuSalidas");
         return (h, db, almacen.Id, refresco.Id);
     }
-
-    static T Esperar<T>(Task<T> t) => Task.Run(() => t).Result;
 
     static (double cajas, double piezas) Stock(Database db, int almacenId, int productoId)
     {
@@ -41,8 +40,6 @@ public class SalidasTests
     }
 
     static Salida Nota(Database db, int almacenId) => Esperar(db.GetSalidasPorAlmacenAsync(almacenId)).Single();
-
-    static string Guardado(Host h) => h.Log.Last(l => l.StartsWith("[saved] "))["[saved] ".Length..];
 
     // Nueva venta: cliente elegido de las sugerencias, producto arrastrado, 2 cajas + 5 piezas, pago inicial 100.
     static void Vender(Host h)

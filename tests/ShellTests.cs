@@ -1,4 +1,3 @@
-using System.Reflection;
 using MauiHost;
 using Microcharts;
 using Microcharts.Maui;
@@ -135,9 +134,9 @@ public class ShellTests
     public void Dashboard_MuestraTotalesStockBajoYVentasDeSieteDias()
     {
         using var h = Start.LoggedIn();
-        var db = (Database)typeof(MainDashboardPage).GetField("_database", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(h.CurrentPage)!;
+        var db = Start.Db(h);
         var hoy = DateTime.Today;
-        Task.Run(async () =>
+        Start.Guardar(async () =>
         {
             var almacen = new Almacen { Nombre = "Central" };
             await db.SaveAlmacenAsync(almacen);
@@ -152,7 +151,7 @@ public class ShellTests
             await db.SaveSalidaAsync(new Salida { AlmacenId = almacen.Id, Fecha = hoy.AddHours(10), Estado = "Pendiente", Total = 200, SaldoPendiente = 80 });
             await db.SaveSalidaAsync(new Salida { AlmacenId = almacen.Id, Fecha = hoy.AddDays(-3), Estado = "Pagada", Total = 50 });
             await db.SaveSalidaAsync(new Salida { AlmacenId = almacen.Id, Fecha = hoy.AddDays(-10), Estado = "Pagada", Total = 999 });
-        }).Wait();
+        });
 
         h.Tap("MenuDashboard");
 

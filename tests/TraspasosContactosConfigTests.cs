@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 using ClosedXML.Excel;
 using MauiHost;
 using Sistemainventario.Data;
@@ -7,23 +6,13 @@ using Sistemainventario.Helpers;
 using Sistemainventario.Models;
 using Sistemainventario.Views;
 using Xunit;
+using static Tests.Start;
 
 namespace Tests;
 
 public class TraspasosContactosConfigTests
 {
-    static Database Db(Host h) => (Database)typeof(MainDashboardPage).GetField("_database", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(h.CurrentPage)!;
-
-    // Fuera del contexto del host, para que sus continuaciones no esperen al bombeo.
-    static T Esperar<T>(Func<Task<T>> f) => Task.Run(f).Result;
-
-    static void Preparar(Func<Task> accion) => Task.Run(accion).Wait();
-
-    static string Guardado(Host h) => h.Log.Last(l => l.StartsWith("[saved] "))["[saved] ".Length..];
-
     static bool Alerta(Host h, string inicio) => h.Log.Any(l => l.StartsWith("[alert] " + inicio));
-
-    static List<T> Filas<T>(Host h, string lista) => h.Find<CollectionView>(lista).ItemsSource.Cast<T>().ToList();
 
     // ---- Traspasos (job 10) ----
 
@@ -35,7 +24,7 @@ public class TraspasosContactosConfigTests
         var norte = new Almacen { Nombre = "Norte" };
         var sur = new Almacen { Nombre = "Sur" };
         var aceite = new Producto { Codigo = "A-01", Nombre = "Aceite", Contenido = 12, PrecioCompra = 120 };
-        Preparar(async () =>
+        Guardar(async () =>
         {
             await db.SaveAlmacenAsync(norte);
             await db.SaveAlmacenAsync(sur);
@@ -71,15 +60,15 @@ public class TraspasosContactosConfigTests
         Assert.StartsWith("TRS-", t.FolioInterno);
 
         h.RowClick("ListaTraspasos", 0, "Aprobar");
-        Assert.Equal(2, Esperar(() => db.GetInventarioItemAsync(norte, aceite))!.StockPaquetes);
-        Assert.Equal(3, Esperar(() => db.GetInventarioItemAsync(sur, aceite))!.StockPaquetes);
+        Assert.Equal(2, Esperar(db.GetInventarioItemAsync(norte, aceite))!.StockPaquetes);
+        Assert.Equal(3, Esperar(db.GetInventarioItemAsync(sur, aceite))!.StockPaquetes);
         h.RowClick("ListaTraspasos", 0, "Aprobar");
         Assert.True(Alerta(h, "Aviso: Este traspaso ya se encuentra Aprobado"));
 
         NuevoTraspaso(h, "1");
         h.RowClick("ListaTraspasos", 1, "Cancelar");
         Assert.Equal(new[] { "Aprobado", "Cancelado" }, Filas<Traspaso>(h, "ListaTraspasos").Select(x => x.Estado));
-        Assert.Equal(2, Esperar(() => db.GetInventarioItemAsync(norte, aceite))!.StockPaquetes);
+        Assert.Equal(2, Esperar(db.GetInventarioItemAsync(norte, aceite))!.StockPaquetes);
 
         h.Type("TxtBuscarFolio", "0002");
         Assert.Equal("Cancelado", Filas<Traspaso>(h, "ListaTraspasos").Single().Estado);
@@ -122,7 +111,7 @@ public class TraspasosContactosConfigTests
         h.Click("Guardar Traspaso");
         Assert.True(Alerta(h, "Stock Insuficiente:"));
         Assert.IsType<NuevoTraspasoPage>(h.CurrentPage);
-        Assert.Empty(Esperar(() => db.GetTraspasosAsync()));
+        Assert.Empty(Esperar(db.GetTraspasosAsync()));
     }
 
     // ---- Clientes y proveedores (job 11) ----
@@ -153,7 +142,7 @@ public class TraspasosContactosConfigTests
         Assert.Equal(("Editar Cliente", "Juan Pérez"), (h.Find<Label>("LblTituloFormulario").Text, h.Find<Entry>("TxtFormNombre").Text));
         h.Type("TxtFormTelefono", "555-999");
         h.Click("Guardar");
-        Assert.Equal("555-999", Esperar(() => db.GetClientesAsync()).Single(c => c.Nombre == "Juan Pérez").Telefono);
+        Assert.Equal("555-999", Esperar(db.GetClientesAsync()).Single(c => c.Nombre == "Juan Pérez").Telefono);
 
         h.Type("TxtBuscarNombre", "999");
         Assert.Equal("Juan Pérez", Filas<Cliente>(h, "ListaClientes").Single().Nombre);
@@ -161,7 +150,7 @@ public class TraspasosContactosConfigTests
         Assert.Equal("Ana López", Filas<Cliente>(h, "ListaClientes").Single().Nombre);
         h.Type("TxtBuscarNombre", "");
 
-        Preparar(() => db.SaveSalidaAsync(new Salida { FolioNota = "VTA-0001", ClienteNombre = "Juan Pérez", Fecha = DateTime.Now, Total = 500, SaldoPendiente = 200, Estado = "Pendiente" }));
+        Guardar(() => db.SaveSalidaAsync(new Salida { FolioNota = "VTA-0001", ClienteNombre = "Juan Pérez", Fecha = DateTime.Now, Total = 500, SaldoPendiente = 200, Estado = "Pendiente" }));
         h.RowClick("ListaClientes", 0, "Ver");
         Assert.IsType<DetalleContactoPage>(h.CurrentPage);
         Assert.Equal(("Detalle del Cliente", "Juan Pérez", "555-999"), (h.Find<Label>("LblTitulo").Text, h.Find<Label>("LblNombre").Text, h.Find<Label>("LblTelefono").Text));
@@ -193,10 +182,10 @@ public class TraspasosContactosConfigTests
         Assert.True(h.Find<Grid>("OverlayFormulario").IsVisible);
         Formulario(h, "Distribuidora Sur", "555-300");
 
-        Preparar(() => db.SaveEntradaAsync(new Entrada { FolioInterno = "ENT-0001", Proveedor = "Distribuidora Sur", Fecha = DateTime.Now, Total = 900, SaldoPendiente = 900, Estado = "Aprobada" }));
+        Guardar(() => db.SaveEntradaAsync(new Entrada { FolioInterno = "ENT-0001", Proveedor = "Distribuidora Sur", Fecha = DateTime.Now, Total = 900, SaldoPendiente = 900, Estado = "Aprobada" }));
         h.RowClick("ListaProveedores", 0, "Eliminar");
         Assert.True(Alerta(h, "Acción Denegada: No puedes eliminar a Distribuidora Sur"));
-        Assert.Single(Esperar(() => db.GetProveedoresAsync()));
+        Assert.Single(Esperar(db.GetProveedoresAsync()));
 
         h.RowClick("ListaProveedores", 0, "Ver");
         Assert.Equal("Detalle del Proveedor", h.Find<Label>("LblTitulo").Text);
@@ -244,7 +233,7 @@ public class TraspasosContactosConfigTests
         var archivoDb = Path.Combine(h.DataDir, "inventario.db3");
         Assert.Equal(File.ReadAllBytes(archivoDb), File.ReadAllBytes(respaldo));
 
-        Preparar(() => db.SaveAlmacenAsync(new Almacen { Nombre = "Posterior" }));
+        Guardar(() => db.SaveAlmacenAsync(new Almacen { Nombre = "Posterior" }));
         h.File(respaldo);
         h.AnswerNo();
         h.Click("Importar (.db3)");
