@@ -227,40 +227,46 @@ public partial class DetalleEntradaPage : ContentPage
             string tempPath = GenerarArchivoPdf();
 
             // 2) Configurar y abrir el selector de guardado nativo de Windows
-            #if WINDOWS
-            var mauiWindow = Microsoft.Maui.Controls.Application.Current?.MainPage?.Window;
-            if (mauiWindow?.Handler?.PlatformView is Microsoft.UI.Xaml.Window uiWindow)
-            {
-                IntPtr windowHandle = WinRT.Interop.WindowNative.GetWindowHandle(uiWindow);
-                FileSavePicker savePicker = new FileSavePicker();
-                InitializeWithWindow.Initialize(savePicker, windowHandle);
-
-                savePicker.SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.DocumentsLibrary;
-                savePicker.FileTypeChoices.Add("Archivo PDF", new List<string>() { ".pdf" });
-                
-                // Opcional: Usamos el nombre del proveedor en el nombre sugerido de descarga
-                string proveedorLimpio = _entrada.Proveedor?.Replace(" ", "_") ?? "Proveedor";
-                savePicker.SuggestedFileName = $"Entrada_{_entrada.Id:D4}_{proveedorLimpio}_{_entrada.Fecha:yyyyMMdd}";
-
-                var storageFile = await savePicker.PickSaveFileAsync();
-                if (storageFile != null)
-                {
-                    using (var fileStream = File.OpenRead(tempPath))
-                    using (var stream = await storageFile.OpenStreamForWriteAsync())
-                    {
-                        stream.SetLength(0);
-                        await fileStream.CopyToAsync(stream);
-                    }
-
-                    // Muestra el diálogo de éxito asegurando que estamos en el hilo principal implícitamente por el handler del botón
-                    await DisplayAlert("Éxito", "El PDF se guardó correctamente.", "OK");
-                }
-            }
-            #endif
+            // Opcional: Usamos el nombre del proveedor en el nombre sugerido de descarga
+            string proveedorLimpio = _entrada.Proveedor?.Replace(" ", "_") ?? "Proveedor";
+            await GuardarPdfAsync(this, tempPath, $"Entrada_{_entrada.Id:D4}_{proveedorLimpio}_{_entrada.Fecha:yyyyMMdd}");
         }
         catch (Exception ex)
         {
             await DisplayAlert("Error", "Hubo un problema al guardar el PDF: " + ex.Message, "OK");
         }
+    }
+
+    // El selector de guardado nativo de Windows copia el PDF temporal donde elija el usuario
+    internal static async Task GuardarPdfAsync(Page pagina, string tempPath, string nombreSugerido)
+    {
+        #if WINDOWS
+        var mauiWindow = Microsoft.Maui.Controls.Application.Current?.MainPage?.Window;
+        if (mauiWindow?.Handler?.PlatformView is Microsoft.UI.Xaml.Window uiWindow)
+        {
+            IntPtr windowHandle = WinRT.Interop.WindowNative.GetWindowHandle(uiWindow);
+            FileSavePicker savePicker = new FileSavePicker();
+            InitializeWithWindow.Initialize(savePicker, windowHandle);
+
+            savePicker.SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.DocumentsLibrary;
+            savePicker.FileTypeChoices.Add("Archivo PDF", new List<string>() { ".pdf" });
+            
+            savePicker.SuggestedFileName = nombreSugerido;
+
+            var storageFile = await savePicker.PickSaveFileAsync();
+            if (storageFile != null)
+            {
+                using (var fileStream = File.OpenRead(tempPath))
+                using (var stream = await storageFile.OpenStreamForWriteAsync())
+                {
+                    stream.SetLength(0);
+                    await fileStream.CopyToAsync(stream);
+                }
+
+                // Muestra el diálogo de éxito asegurando que estamos en el hilo principal implícitamente por el handler del botón
+                await pagina.DisplayAlert("Éxito", "El PDF se guardó correctamente.", "OK");
+            }
+        }
+        #endif
     }
 }

@@ -6,11 +6,6 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
 using Colors = QuestPDF.Helpers.Colors;
 
-#if WINDOWS
-using Windows.Storage.Pickers;
-using WinRT.Interop;
-#endif
-
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
@@ -217,35 +212,9 @@ public partial class DetalleSalidaPage : ContentPage
         {
             string tempPath = GenerarArchivoPdf();
 
-            #if WINDOWS
-            var mauiWindow = Microsoft.Maui.Controls.Application.Current?.MainPage?.Window;
-            if (mauiWindow?.Handler?.PlatformView is Microsoft.UI.Xaml.Window uiWindow)
-            {
-                IntPtr windowHandle = WinRT.Interop.WindowNative.GetWindowHandle(uiWindow);
-                FileSavePicker savePicker = new FileSavePicker();
-                InitializeWithWindow.Initialize(savePicker, windowHandle);
-
-                savePicker.SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.DocumentsLibrary;
-                savePicker.FileTypeChoices.Add("Archivo PDF", new List<string>() { ".pdf" });
-
-                // El nombre sugerido lleva el folio y el cliente
-                string clienteLimpio = _salida.ClienteNombre?.Replace(" ", "_") ?? "Cliente";
-                savePicker.SuggestedFileName = $"Venta_{_salida.FolioNota}_{clienteLimpio}_{_salida.Fecha:yyyyMMdd}";
-
-                var storageFile = await savePicker.PickSaveFileAsync();
-                if (storageFile != null)
-                {
-                    using (var fileStream = File.OpenRead(tempPath))
-                    using (var stream = await storageFile.OpenStreamForWriteAsync())
-                    {
-                        stream.SetLength(0);
-                        await fileStream.CopyToAsync(stream);
-                    }
-
-                    await DisplayAlert("Éxito", "El PDF se guardó correctamente.", "OK");
-                }
-            }
-            #endif
+            // El nombre sugerido lleva el folio y el cliente
+            string clienteLimpio = _salida.ClienteNombre?.Replace(" ", "_") ?? "Cliente";
+            await DetalleEntradaPage.GuardarPdfAsync(this, tempPath, $"Venta_{_salida.FolioNota}_{clienteLimpio}_{_salida.Fecha:yyyyMMdd}");
         }
         catch (Exception ex)
         {
