@@ -38,7 +38,9 @@ public sealed class Host : IDisposable
     Host(string? dataDir)
     {
         DataDir = dataDir ?? NewDir();
-        DocumentsDir = NewDir();
+        // The typed-command program saves into the user's own Documents folder; tests get a fresh one each.
+        DocumentsDir = KeepFolders ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents") : NewDir();
+        Directory.CreateDirectory(DocumentsDir);
         Directory.CreateDirectory(DataDir);
         Directory.CreateDirectory(Path.Combine(DataDir, "cache"));
     }
