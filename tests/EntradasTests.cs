@@ -70,22 +70,23 @@ public class EntradasTests
         Assert.Equal("Aceite", h.Find<CollectionView>("ListaCatalogo").ItemsSource.Cast<Producto>().Single().Nombre);
         h.Click("Cancelar");
 
-        Comprar(h, "3", "0");
+        Comprar(h, "3", "6");
         Assert.Contains(h.Log, l => l.StartsWith("[alert] Éxito: Nota de entrada registrada"));
         Assert.IsType<MainDashboardPage>(h.CurrentPage);
         var nota = Notas(db, almacenId).Single();
-        Assert.Equal(($"ENT-{DateTime.Now:yyMMdd}-0001", "Distribuidora Sur", "F-77", 360m, 360m, "Pendiente"),
+        Assert.Equal(($"ENT-{DateTime.Now:yyMMdd}-0001", "Distribuidora Sur", "F-77", 420m, 420m, "Pendiente"),
             (nota.FolioInterno, nota.Proveedor, nota.FolioFactura, nota.Total, nota.SaldoPendiente, nota.Estado));
         Assert.Equal(3, Esperar(db.GetEntradaDetallesAsync(nota.Id)).Single().Cantidad);
         Assert.Single(h.Find<CollectionView>("ListaEntradasGrid").ItemsSource.Cast<Entrada>());
 
-        // Aprobar suma las cajas; no declina, luego sí
+        // Aprobar suma las cajas y las piezas; no declina, luego sí
         h.AnswerNo();
         h.RowClick("ListaEntradasGrid", 0, "Aprobar");
         Assert.Equal(2, Cajas(db, almacenId, aceiteId));
         h.RowClick("ListaEntradasGrid", 0, "Aprobar");
         Assert.Equal("[alert] Éxito: Mercancía sumada al inventario correctamente.", h.Log.Last());
-        Assert.Equal(5, Cajas(db, almacenId, aceiteId));
+        var item = Esperar(db.GetInventarioItemAsync(almacenId, aceiteId))!;
+        Assert.Equal((5.0, 6.0), (item.StockPaquetes, item.StockPiezas));
         Assert.Equal("Aprobada", Notas(db, almacenId)[0].Estado);
 
         // Segunda nota (1 caja + 6 piezas = 180), pendiente y cancelada: el stock no cambia

@@ -16,7 +16,7 @@ public class TraspasosContactosConfigTests
 
     // ---- Traspasos (job 10) ----
 
-    // Norte tiene 5 cajas de Aceite; Sur no tiene registro de él.
+    // Norte tiene 5 cajas y 6 piezas de Aceite; Sur tiene su registro vacío.
     static (Host h, Database db, int norte, int sur, int aceite) PrepararTraspasos()
     {
         var h = Start.LoggedIn();
@@ -29,13 +29,14 @@ public class TraspasosContactosConfigTests
             await db.SaveAlmacenAsync(norte);
             await db.SaveAlmacenAsync(sur);
             await db.SaveProductoAsync(aceite);
-            await db.SaveInventarioItemAsync(new InventarioItem { AlmacenId = norte.Id, ProductoId = aceite.Id, StockPaquetes = 5 });
+            await db.SaveInventarioItemAsync(new InventarioItem { AlmacenId = norte.Id, ProductoId = aceite.Id, StockPaquetes = 5, StockPiezas = 6 });
+            await db.SaveInventarioItemAsync(new InventarioItem { AlmacenId = sur.Id, ProductoId = aceite.Id });
         });
         h.Tap("MenuTraspasos");
         return (h, db, norte.Id, sur.Id, aceite.Id);
     }
 
-    static void NuevoTraspaso(Host h, string cajas)
+    static void NuevoTraspaso(Host h, string cajas, string piezas = "0")
     {
         h.Click("+ Nuevo Traspaso");
         h.Pick("PickerOrigen", "Norte");
@@ -45,6 +46,7 @@ public class TraspasosContactosConfigTests
         h.Drag("ListaInventarioOrigen", 0, "ListaNota");
         Assert.Equal(2, Filas<ItemNotaUI>(h, "ListaNota").Single().Cantidad);
         h.RowType("ListaNota", 0, "TxtCajas", cajas);
+        h.RowType("ListaNota", 0, "TxtPiezas", piezas);
         h.Click("Guardar Traspaso");
     }
 
@@ -53,15 +55,15 @@ public class TraspasosContactosConfigTests
     {
         var (h, db, norte, sur, aceite) = PrepararTraspasos();
         using var _ = h;
-        NuevoTraspaso(h, "3");
+        NuevoTraspaso(h, "3", "4");
         Assert.True(Alerta(h, "Éxito: Traspaso generado"));
         var t = Filas<Traspaso>(h, "ListaTraspasos").Single();
-        Assert.Equal(("Pendiente", 360m, "Reposición"), (t.Estado, t.Total, t.Observaciones));
+        Assert.Equal(("Pendiente", 400m, "Reposición"), (t.Estado, t.Total, t.Observaciones));
         Assert.StartsWith("TRS-", t.FolioInterno);
 
         h.RowClick("ListaTraspasos", 0, "Aprobar");
-        Assert.Equal(2, Esperar(db.GetInventarioItemAsync(norte, aceite))!.StockPaquetes);
-        Assert.Equal(3, Esperar(db.GetInventarioItemAsync(sur, aceite))!.StockPaquetes);
+        var (origen, destino) = (Esperar(db.GetInventarioItemAsync(norte, aceite))!, Esperar(db.GetInventarioItemAsync(sur, aceite))!);
+        Assert.Equal((2.0, 2.0, 3.0, 4.0), (origen.StockPaquetes, origen.StockPiezas, destino.StockPaquetes, destino.StockPiezas));
         h.RowClick("ListaTraspasos", 0, "Aprobar");
         Assert.True(Alerta(h, "Aviso: Este traspaso ya se encuentra Aprobado"));
 

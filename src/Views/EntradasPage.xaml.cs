@@ -179,9 +179,9 @@ public partial class EntradasPage : ContentView
                 var itemBodega = await _database.GetInventarioItemAsync(entradaSeleccionada.AlmacenId, det.ProductoId);
                 if (itemBodega != null)
                 {
-                    // Quantities are added as packages (StockPaquetes); the receipt's Cantidad is
-                    // taken as the same unit.
+                    // The receipt's boxes (Cantidad) and loose pieces are both added.
                     itemBodega.StockPaquetes += det.Cantidad;
+                    itemBodega.StockPiezas += det.UnidadesSueltas;
                     await _database.SaveInventarioItemAsync(itemBodega);
                 }
                 else
@@ -190,7 +190,8 @@ public partial class EntradasPage : ContentView
                     {
                         AlmacenId = entradaSeleccionada.AlmacenId,
                         ProductoId = det.ProductoId,
-                        StockPaquetes = det.Cantidad
+                        StockPaquetes = det.Cantidad,
+                        StockPiezas = det.UnidadesSueltas
                     };
                     await _database.SaveInventarioItemAsync(nuevoItem);
                 }

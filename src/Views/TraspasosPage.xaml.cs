@@ -107,15 +107,17 @@ public partial class TraspasosPage : ContentView
                         if (invOrigen != null)
                         {
                             invOrigen.StockPaquetes -= det.Cantidad;
+                            invOrigen.StockPiezas -= det.UnidadesSueltas;
                             await _database.SaveInventarioItemAsync(invOrigen);
                         }
 
-                        // An existing destination row only gains packages. A new row also takes
-                        // the loose units.
+                        // The destination gains the packages and the loose units, in an
+                        // existing row or a new one.
                         var invDestino = await _database.GetInventarioItemAsync(traspaso.AlmacenDestinoId, det.ProductoId);
                         if (invDestino != null)
                         {
                             invDestino.StockPaquetes += det.Cantidad;
+                            invDestino.StockPiezas += det.UnidadesSueltas;
                             await _database.SaveInventarioItemAsync(invDestino);
                         }
                         else
