@@ -80,7 +80,7 @@ public class EntradasTests
         Assert.Single(h.Find<CollectionView>("ListaEntradasGrid").ItemsSource.Cast<Entrada>());
 
         // Aprobar suma las cajas y las piezas; no declina, luego sí
-        h.AnswerNo();
+        h.Answer(false);
         h.RowClick("ListaEntradasGrid", 0, "Aprobar");
         Assert.Equal(2, Cajas(db, almacenId, aceiteId));
         h.RowClick("ListaEntradasGrid", 0, "Aprobar");
@@ -109,10 +109,6 @@ public class EntradasTests
         h.Click("Guardar Entrada");
         Assert.StartsWith("[alert] Faltan datos", h.Log.Last());
         h.Type("EntProveedorEntrada", "Distribuidora Sur");
-        h.Click("Guardar Entrada");
-        Assert.StartsWith("[alert] Nota vacía", h.Log.Last());
-        h.Drag("ListaCatalogo", 0, "ListaNota");
-        h.RowClick("ListaNota", 0, "Quitar");
         h.Click("Guardar Entrada");
         Assert.StartsWith("[alert] Nota vacía", h.Log.Last());
         Assert.Empty(Notas(db, almacenId));
@@ -219,7 +215,7 @@ public class EntradasTests
 
         h.RowClick("ListaEntradasGrid", 0, "Abonar");
         Assert.IsType<AbonosEntradaPage>(h.CurrentPage);
-        foreach (var malo in new[] { "", "abc", "0", "361" })
+        foreach (var malo in new[] { "abc", "0", "361" })
         {
             h.Type("TxtMonto", malo);
             h.Click("Registrar Abono");

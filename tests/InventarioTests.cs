@@ -64,7 +64,7 @@ public class InventarioTests
         h.Click("Guardar");
         Assert.Equal("Norte", Assert.Single(Filas<Almacen>(h, "ListaBodegasGrid")).Nombre);
 
-        h.AnswerNo();
+        h.Answer(false);
         h.RowClick("ListaBodegasGrid", 0, "Eliminar");
         Assert.Single(Filas<Almacen>(h, "ListaBodegasGrid"));
         h.RowClick("ListaBodegasGrid", 0, "Eliminar");
@@ -127,7 +127,7 @@ public class InventarioTests
         h.Click("Guardar");
         Assert.Equal("Café Molido", h.Find<Label>("LblNombre").Text);
 
-        h.AnswerNo();
+        h.Answer(false);
         h.Click("Eliminar");
         Assert.IsType<ProductoDetallePage>(h.CurrentPage);
         h.Click("Eliminar");

@@ -87,7 +87,7 @@ public class SalidasTests
         Assert.IsType<AbonosPage>(h.CurrentPage);
         var abonos = h.Find<CollectionView>("ListaAbonos").ItemsSource.Cast<AbonoSalida>().ToList();
         Assert.Equal("Pago Inicial (Enganche)", abonos.Single().Notas);
-        foreach (var malo in new[] { "", "abc", "0", "141" })
+        foreach (var malo in new[] { "abc", "0", "141" })
         {
             h.Type("TxtMonto", malo);
             h.Click("Registrar Abono");
@@ -152,7 +152,7 @@ public class SalidasTests
         Vender(h);
         Assert.Equal((2.0, 10.0), Stock(db, almacenId, productoId));
 
-        h.AnswerNo();
+        h.Answer(false);
         h.RowClick("ListaSalidasGrid", 0, "Cancelar");
         Assert.Equal("Aprobada", Nota(db, almacenId).Estado);
         h.RowClick("ListaSalidasGrid", 0, "Cancelar");

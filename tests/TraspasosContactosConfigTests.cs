@@ -224,10 +224,7 @@ public class TraspasosContactosConfigTests
         h.Toggle("ThemeSwitch", false);
         Assert.Equal(AppTheme.Light, Application.Current!.UserAppTheme);
 
-        var verde = ((IVisualTreeElement)h.Find<ContentView>("MainContent").Content).GetVisualTreeDescendants()
-            .OfType<Button>().Single(b => (string)ToolTipProperties.GetText(b) == "Verde Esmeralda");
-        verde.StyleId = "Verde";
-        h.Click("Verde");
+        h.Click("Verde Esmeralda");
         Assert.Equal("#107C41", Preferences.Get("ColorTema", ""));
 
         h.Click("Exportar (.db3)");
@@ -237,7 +234,7 @@ public class TraspasosContactosConfigTests
 
         Guardar(() => db.SaveAlmacenAsync(new Almacen { Nombre = "Posterior" }));
         h.File(respaldo);
-        h.AnswerNo();
+        h.Answer(false);
         h.Click("Importar (.db3)");
         Assert.False(Alerta(h, "¡Éxito!"));
         h.Click("Importar (.db3)");

@@ -10,5 +10,4 @@ public class AbonoEntrada
     public DateTime Fecha { get; set; }
     public decimal Monto { get; set; }
     public string? MetodoPago { get; set; }
-    public string? Notas { get; set; }
 }

@@ -13,7 +13,6 @@ public partial class AbonosEntradaPage : ContentPage
         InitializeComponent();
         _database = database;
         _entrada = entrada;
-        PickerMetodoPago.SelectedIndex = 0;
         CargarDatos();
     }
 
@@ -37,33 +36,22 @@ public partial class AbonosEntradaPage : ContentPage
             return;
         }
 
-        try
+        await _database.SaveAbonoEntradaAsync(new AbonoEntrada
         {
-            var abono = new AbonoEntrada
-            {
-                EntradaId = _entrada.Id,
-                Fecha = DateTime.Now,
-                Monto = monto,
-                MetodoPago = PickerMetodoPago.SelectedItem as string ?? "Efectivo"
-            };
-            await _database.SaveAbonoEntradaAsync(abono);
+            EntradaId = _entrada.Id,
+            Fecha = DateTime.Now,
+            Monto = monto,
+            MetodoPago = PickerMetodoPago.SelectedItem?.ToString() ?? "Efectivo"
+        });
 
-            _entrada.MontoPagado += monto;
-            _entrada.SaldoPendiente -= monto;
-            _entrada.EstadoPago = _entrada.SaldoPendiente <= 0 ? "Pagada" : "Parcial";
-            await _database.SaveEntradaAsync(_entrada);
+        _entrada.MontoPagado += monto;
+        _entrada.SaldoPendiente -= monto;
+        _entrada.EstadoPago = _entrada.SaldoPendiente <= 0 ? "Pagada" : "Parcial";
+        await _database.SaveEntradaAsync(_entrada);
 
-            await DisplayAlert("Éxito", $"Abono de {monto:C2} registrado.", "OK");
-            await Navigation.PopModalAsync();
-        }
-        catch (Exception ex)
-        {
-            await DisplayAlert("Error", "No se pudo registrar el abono: " + ex.Message, "OK");
-        }
-    }
-
-    private async void OnCerrarClicked(object sender, EventArgs e)
-    {
+        await DisplayAlert("Éxito", $"Abono de {monto:C2} registrado.", "OK");
         await Navigation.PopModalAsync();
     }
+
+    private async void OnVolverClicked(object sender, EventArgs e) => await Navigation.PopModalAsync();
 }

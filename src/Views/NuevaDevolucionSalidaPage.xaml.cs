@@ -1,4 +1,3 @@
-using Microsoft.Maui.Controls;
 using System;
 using System.Linq;
 using Sistemainventario.Data;

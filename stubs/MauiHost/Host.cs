@@ -25,7 +25,7 @@ public sealed class Host : IDisposable
     readonly TextWriter oldOut = Console.Out;
     readonly string? oldDocs = Environment.GetEnvironmentVariable("XDG_DOCUMENTS_DIR");
     Window window = null!;
-    bool answerNo;
+    readonly Queue<bool> answers = new();
     string? nextFile;
 
     public string DataDir { get; }
@@ -115,16 +115,14 @@ public sealed class Host : IDisposable
         finally { SynchronizationContext.SetSynchronizationContext(old); }
     }
 
-    // What a person answers to an alert: yes, unless `answer no` was given for the next confirm.
+    // What a person answers to an alert: the next of the answers given with `answer`, else yes.
     internal Task<bool> Alert(AlertArguments a)
     {
         var line = $"[alert] {a.Title}: {a.Message}";
         oldOut.WriteLine(line);
         Log.Add(line);      // one entry, even when the message spans lines
         if (a.Accept is null) return Task.FromResult(false);
-        var yes = !answerNo;
-        answerNo = false;
-        return Task.FromResult(yes);
+        return Task.FromResult(!answers.TryDequeue(out var yes) || yes);
     }
 
     internal FileResult? TakeFile()
@@ -166,7 +164,7 @@ public sealed class Host : IDisposable
     public void Click(string textOrName) => Act(() => ((IButtonController)FindButton(CurrentPage, textOrName)).SendClicked());
 
     static Button FindButton(Element root, string textOrName) => FindIn<Button>(root, textOrName)
-        ?? Tree(root).OfType<Button>().FirstOrDefault(b => b.Text == textOrName)
+        ?? Tree(root).OfType<Button>().FirstOrDefault(b => b.Text == textOrName || ToolTipProperties.GetText(b) as string == textOrName)
         ?? throw new InvalidOperationException($"no button '{textOrName}' on {root.GetType().Name}");
 
     public void Tap(string name) => Act(() => SendTap(Find<View>(name)));
@@ -189,13 +187,7 @@ public sealed class Host : IDisposable
 
     public void Date(string name, DateTime date) => Act(() => Find<DatePicker>(name).Date = date);
 
-    public void Toggle(string name, bool on) => Act(() =>
-    {
-        var e = Find<Element>(name);
-        if (e is Switch s) s.IsToggled = on;
-        else if (e is CheckBox c) c.IsChecked = on;
-        else throw new InvalidOperationException($"'{name}' is neither a Switch nor a CheckBox");
-    });
+    public void Toggle(string name, bool on) => Act(() => Find<Switch>(name).IsToggled = on);
 
     public void RowClick(string list, int i, string text) => Act(() => ((IButtonController)FindButton(Row(list, i), text)).SendClicked());
 
@@ -239,18 +231,13 @@ public sealed class Host : IDisposable
         task.GetAwaiter().GetResult();
     });
 
-    // Row i of a CollectionView, realized from its ItemTemplate with the item as BindingContext;
-    // or child i of a layout filled through BindableLayout.
+    // Row i of a CollectionView, realized from its ItemTemplate with the item as BindingContext.
     View Row(string list, int i)
     {
-        var e = Find<Element>(list);
-        if (e is Layout layout && BindableLayout.GetItemsSource(layout) is not null)
-            return (View)layout.Children[i];
-        if (e is not ItemsView items) throw new InvalidOperationException($"'{list}' is not a list");
+        if (Find<Element>(list) is not ItemsView items) throw new InvalidOperationException($"'{list}' is not a list");
         var all = Items(items);
         if (i < 0 || i >= all.Count) throw new InvalidOperationException($"'{list}' has {all.Count} rows, no row {i}");
         var template = items.ItemTemplate ?? throw new InvalidOperationException($"'{list}' has no ItemTemplate");
-        if (template is DataTemplateSelector sel) template = sel.SelectTemplate(all[i], items);
         var row = (View)template.CreateContent();
         row.BindingContext = all[i];
         row.Parent = items;
@@ -259,7 +246,12 @@ public sealed class Host : IDisposable
 
     static List<object> Items(ItemsView v) => v.ItemsSource is IEnumerable en ? en.Cast<object>().ToList() : new();
 
-    public void AnswerNo() => answerNo = true;
+    // The answers of the coming confirms, in order (true = yes).
+    public void Answer(params bool[] yes)
+    {
+        answers.Clear();
+        foreach (var y in yes) answers.Enqueue(y);
+    }
 
     public void File(string path) => nextFile = Path.GetFullPath(path);
 
@@ -302,15 +294,13 @@ public sealed class Host : IDisposable
         switch (e)
         {
             case Label l:
-                var t = l.FormattedText?.ToString() ?? l.Text;
-                if (!string.IsNullOrWhiteSpace(t)) sb.AppendLine($"{ind}label {name}\"{t}\"");
+                if (!string.IsNullOrWhiteSpace(l.Text)) sb.AppendLine($"{ind}label {name}\"{l.Text}\"");
                 return;
             case Button b: sb.AppendLine($"{ind}button {name}\"{b.Text}\"{(b.IsEnabled ? "" : " (disabled)")}"); return;
             case InputView iv: sb.AppendLine($"{ind}entry {name}\"{iv.Text}\"{(string.IsNullOrEmpty(iv.Placeholder) ? "" : $" ({iv.Placeholder})")}"); return;
             case Picker p: sb.AppendLine($"{ind}picker {name}\"{p.Items.ElementAtOrDefault(p.SelectedIndex)}\" [{string.Join(" | ", p.Items)}]"); return;
             case DatePicker d: sb.AppendLine($"{ind}date {name}{d.Date:yyyy-MM-dd}"); return;
             case Switch s: sb.AppendLine($"{ind}switch {name}{(s.IsToggled ? "on" : "off")}"); return;
-            case CheckBox c: sb.AppendLine($"{ind}check {name}{(c.IsChecked ? "on" : "off")}"); return;
             case ItemsView v:
                 var items = Items(v);
                 sb.AppendLine($"{ind}list {name}({items.Count})");
@@ -323,6 +313,8 @@ public sealed class Host : IDisposable
         {
             sb.AppendLine($"{ind}[view] {e.GetType().Name}");
             ind += "  ";
+            if (e is Microcharts.Maui.ChartView { Chart: { } chart })
+                foreach (var entry in chart.Entries) sb.AppendLine($"{ind}{entry.Label}: {entry.ValueLabel}");
         }
         foreach (var c in ((IElementController)e).LogicalChildren) Describe(c, sb, ind);
     }
@@ -340,7 +332,7 @@ public sealed class Host : IDisposable
     static bool IsSimple(Type t)
     {
         t = Nullable.GetUnderlyingType(t) ?? t;
-        return t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal) || t == typeof(DateTime);
+        return t.IsPrimitive || t == typeof(string) || t == typeof(decimal) || t == typeof(DateTime);
     }
 
     static string Format(object? v) => v switch
@@ -368,14 +360,17 @@ public sealed class Host : IDisposable
         switch (w[0])
         {
             case "show": Show(); break;
-            case "type": { var a = Args(2); Type(a[0], a[1]); break; }
+            case "type": { var a = Rest().Split(' ', 2); Type(a[0], a.Length > 1 ? a[1] : ""); break; }
             case "click": Click(Rest()); break;
             case "tap": Tap(Rest()); break;
             case "pick": { var a = Args(2); Pick(a[0], a[1]); break; }
             case "date": { var a = Args(2); Date(a[0], DateTime.ParseExact(a[1], "yyyy-MM-dd", null)); break; }
             case "toggle": { var a = Args(2); Toggle(a[0], a[1] == "on"); break; }
             case "drag": { var a = Args(3); Drag(a[0], int.Parse(a[1]), a[2]); break; }
-            case "answer": if (Rest() != "no") throw new ArgumentException("answer no"); AnswerNo(); break;
+            case "answer":
+                var yes = Rest().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (yes.Any(a => a is not ("yes" or "no"))) throw new ArgumentException("answer yes|no ...");
+                Answer(yes.Select(a => a == "yes").ToArray()); break;
             case "file": File(Rest()); break;
             case "resize": { var a = Args(2); Resize(double.Parse(a[0], System.Globalization.CultureInfo.InvariantCulture), double.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture)); break; }
             case "quit": break;

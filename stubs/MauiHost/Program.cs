@@ -1,7 +1,7 @@
 // The headless stand-in for MAUI's Windows platform, and the programs' start:
 //   MauiHost Sistemainventario|DranoNex [--data DIR]
-// then one command a line on standard input (show, type, click, tap, pick, date, toggle, row, drag, answer no, file,
-// resize, quit); see DESIGN.md.
+// then one command a line on standard input (show, type, click, tap, pick, date, toggle, row, drag, answer, file,
+// resize, quit); see the README.
 using System.Reflection;
 
 namespace MauiHost;

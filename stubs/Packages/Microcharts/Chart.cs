@@ -1,4 +1,5 @@
-// Sustituye a Microcharts (no servido por ningún registro): entradas, gráfica base y orientación.
+// Sustituye a Microcharts (no servido por ningún registro): guarda las entradas y ajustes que pone el Dashboard;
+// no dibuja (eso es de un renderizador, que este inicio sin pantalla no tiene). `show` imprime sus entradas.
 using SkiaSharp;
 
 namespace Microcharts;
@@ -28,16 +29,4 @@ public abstract class Chart
     public Orientation ValueLabelOrientation { get; set; } = Orientation.Horizontal;
     public SKColor BackgroundColor { get; set; } = SKColors.White;
     public float Margin { get; set; } = 20;
-
-    public void Draw(SKCanvas canvas, int width, int height)
-    {
-        canvas.Clear(BackgroundColor);
-        DrawContent(canvas, width, height);
-    }
-
-    protected abstract void DrawContent(SKCanvas canvas, int width, int height);
-
-    // DejaVu si está en la máquina; si no, la tipografía por defecto
-    internal static SKTypeface Tipografia { get; } =
-        SKTypeface.FromFile("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf") ?? SKTypeface.Default;
 }

@@ -92,7 +92,7 @@ public sealed class TextBlockDescriptor
 
     public TextBlockDescriptor Italic() { _texto.Cursiva = true; return this; }
 
-    public TextBlockDescriptor AlignCenter() { _texto.Modo = 1; return this; }
+    public TextBlockDescriptor AlignCenter() { _texto.Centrado = true; return this; }
 }
 
 public sealed class LineDescriptor

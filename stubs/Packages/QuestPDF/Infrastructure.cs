@@ -21,9 +21,7 @@ namespace QuestPDF.Infrastructure
 
     public enum LicenseType
     {
-        Community,
-        Professional,
-        Enterprise
+        Community
     }
 
     // Estilo de texto por defecto de la página

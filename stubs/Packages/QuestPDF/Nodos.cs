@@ -118,7 +118,7 @@ internal sealed class Texto : Nodo
     public float? Tamano;
     public bool Negrita, Cursiva;
     public string Color = "#000000";
-    public int Modo;
+    public bool Centrado;
 
     XFont Fuente(Lienzo l) => l.Fuente(Tamano ?? l.TamanoBase, Negrita, Cursiva);
 
@@ -162,7 +162,7 @@ internal sealed class Texto : Nodo
             if (linea.Length > 0)
             {
                 float medida = Medir(l, linea);
-                float dx = Modo == 1 ? (ancho - medida) / 2 : Modo == 2 ? ancho - medida : 0;
+                float dx = Centrado ? (ancho - medida) / 2 : 0;
                 l.G.DrawString(linea, fuente, pincel, new XRect(x + dx, y, medida, altoLinea), XStringFormats.TopLeft);
             }
             y += altoLinea;
@@ -363,8 +363,6 @@ internal sealed class Lienzo
     public static XColor ColorDe(string hex)
     {
         hex = hex.TrimStart('#');
-        if (hex.Length == 8)
-            hex = hex.Substring(2);
         int valor = Convert.ToInt32(hex, 16);
         return XColor.FromArgb((valor >> 16) & 0xFF, (valor >> 8) & 0xFF, valor & 0xFF);
     }
