@@ -55,22 +55,22 @@ public class TraspasosContactosConfigTests
     {
         var (h, db, norte, sur, aceite) = PrepararTraspasos();
         using var _ = h;
-        NuevoTraspaso(h, "3", "4");
+        NuevoTraspaso(h, "3", "8");
         Assert.True(Alerta(h, "Éxito: Traspaso generado"));
         var t = Filas<Traspaso>(h, "ListaTraspasos").Single();
-        Assert.Equal(("Pendiente", 400m, "Reposición"), (t.Estado, t.Total, t.Observaciones));
+        Assert.Equal(("Pendiente", 440m, "Reposición"), (t.Estado, t.Total, t.Observaciones));
         Assert.StartsWith("TRS-", t.FolioInterno);
 
         h.RowClick("ListaTraspasos", 0, "Aprobar");
         var (origen, destino) = (Esperar(db.GetInventarioItemAsync(norte, aceite))!, Esperar(db.GetInventarioItemAsync(sur, aceite))!);
-        Assert.Equal((2.0, 2.0, 3.0, 4.0), (origen.StockPaquetes, origen.StockPiezas, destino.StockPaquetes, destino.StockPiezas));
+        Assert.Equal((1.0, 10.0, 3.0, 8.0), (origen.StockPaquetes, origen.StockPiezas, destino.StockPaquetes, destino.StockPiezas));
         h.RowClick("ListaTraspasos", 0, "Aprobar");
         Assert.True(Alerta(h, "Aviso: Este traspaso ya se encuentra Aprobado"));
 
         NuevoTraspaso(h, "1");
         h.RowClick("ListaTraspasos", 1, "Cancelar");
         Assert.Equal(new[] { "Aprobado", "Cancelado" }, Filas<Traspaso>(h, "ListaTraspasos").Select(x => x.Estado));
-        Assert.Equal(2, Esperar(db.GetInventarioItemAsync(norte, aceite))!.StockPaquetes);
+        Assert.Equal(1, Esperar(db.GetInventarioItemAsync(norte, aceite))!.StockPaquetes);
 
         h.Type("TxtBuscarFolio", "0002");
         Assert.Equal("Cancelado", Filas<Traspaso>(h, "ListaTraspasos").Single().Estado);

@@ -102,12 +102,15 @@ public partial class TraspasosPage : ContentView
                     foreach (var det in detalles)
                     {
                         // When the origin has no inventory row for the product, nothing is
-                        // subtracted.
+                        // subtracted. Otherwise its stock is recounted in pieces and split back,
+                        // so loose pieces break open a box instead of going negative.
                         var invOrigen = await _database.GetInventarioItemAsync(traspaso.AlmacenOrigenId, det.ProductoId);
                         if (invOrigen != null)
                         {
-                            invOrigen.StockPaquetes -= det.Cantidad;
-                            invOrigen.StockPiezas -= det.UnidadesSueltas;
+                            double pzasPorCaja = det.PiezasPorCaja > 0 ? det.PiezasPorCaja : 1;
+                            double nuevoTotal = (invOrigen.StockPaquetes * pzasPorCaja) + invOrigen.StockPiezas - (det.Cantidad * pzasPorCaja) - det.UnidadesSueltas;
+                            invOrigen.StockPaquetes = Math.Floor(nuevoTotal / pzasPorCaja);
+                            invOrigen.StockPiezas = nuevoTotal % pzasPorCaja;
                             await _database.SaveInventarioItemAsync(invOrigen);
                         }
 
