@@ -105,20 +105,31 @@ public class EntradasTests
     {
         var (h, db, almacenId, _) = Preparar();
         using var __ = h;
-        h.Click("+ Nueva Entrada");
-        h.Click("Guardar Entrada");
-        Assert.StartsWith("[alert] Faltan datos", h.Log.Last());
-        h.Type("EntProveedorEntrada", "Distribuidora Sur");
-        h.Click("Guardar Entrada");
-        Assert.StartsWith("[alert] Nota vacía", h.Log.Last());
-        Assert.Empty(Notas(db, almacenId));
-        h.Click("Cancelar");
-
         // Sin compras no hay reportes
         h.Click("Exportar Excel");
         Assert.Equal("[alert] Aviso: No hay compras para exportar.", h.Log.Last());
         h.Click("Cuentas por Pagar");
         Assert.StartsWith("[alert] Aviso: No hay compras registradas", h.Log.Last());
+
+        h.Click("+ Nueva Entrada");
+        h.Click("Guardar Entrada");
+        Assert.StartsWith("[alert] Faltan datos", h.Log.Last());
+        // El proveedor elegido de las sugerencias y luego reescrito: vale el nombre escrito
+        h.Type("EntProveedorEntrada", "distri");
+        h.RowTap("ListaSugerenciasProveedoresEntrada", 0);
+        h.Type("EntProveedorEntrada", "Distribuidora Norte");
+        h.Click("Guardar Entrada");
+        Assert.StartsWith("[alert] Nota vacía", h.Log.Last());
+        Assert.Empty(Notas(db, almacenId));
+
+        // Una cantidad negativa queda en cero
+        h.Drag("ListaCatalogo", 0, "ListaNota");
+        h.RowType("ListaNota", 0, "TxtCajas", "-2");
+        Assert.Equal(0, Filas<ItemNotaUI>(h, "ListaNota").Single().Cantidad);
+        h.RowType("ListaNota", 0, "TxtCajas", "1");
+        h.Click("Guardar Entrada");
+        var nota = Notas(db, almacenId).Single();
+        Assert.Equal(("Distribuidora Norte", 120m), (nota.Proveedor, nota.Total));
     }
 
     [Fact]
@@ -161,6 +172,16 @@ public class EntradasTests
         item = Esperar(db.GetInventarioItemAsync(almacenId, aceiteId))!;
         Assert.Equal((3.0, 6.0), (item.StockPaquetes, item.StockPiezas));   // 60 - 18 piezas
         Assert.Equal(180m, Notas(db, almacenId).Single().SaldoPendiente);
+
+        // Otra devolución de la misma nota sólo alcanza lo que queda (18 piezas); lo negativo queda en cero
+        h.RowClick("ListaEntradasGrid", 0, "Devolver");
+        h.RowType("ListaProductosDevolucion", 0, "TxtCajas", "-1");
+        Assert.Equal(0, Filas<DevolucionItemUI>(h, "ListaProductosDevolucion").Single().CantidadDevolverCajas);
+        h.RowType("ListaProductosDevolucion", 0, "TxtCajas", "1");
+        h.RowType("ListaProductosDevolucion", 0, "TxtPiezas", "7");
+        h.Click("Guardar Devolución");
+        Assert.StartsWith("[alert] Error: No puedes devolver más de lo que compraste", h.Log.Last());
+        h.Click("Cancelar");
 
         // Vista de devoluciones y el detalle de la nota con su devolución
         h.Pick("PickerTipoMovimiento", "Devoluciones");

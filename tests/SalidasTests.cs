@@ -171,7 +171,7 @@ public class SalidasTests
     [Fact]
     public void Nueva_venta_rechaza_sin_cliente_sin_lineas_y_sin_stock()
     {
-        var (h, db, almacenId, _) = Preparar();
+        var (h, db, almacenId, productoId) = Preparar();
         using var __ = h;
         h.Click("+ Nueva Salida");
         // Sólo el producto con stock aparece en el catálogo
@@ -179,6 +179,9 @@ public class SalidasTests
 
         h.Click("Guardar Salida");
         Assert.StartsWith("[alert] Faltan datos", h.Log.Last());
+        // El cliente elegido de las sugerencias y luego reescrito: vale el nombre escrito
+        h.Type("TxtClienteNombre", "juan");
+        h.RowTap("ListaSugerenciasClientes", 0);
         h.Type("TxtClienteNombre", "Mostrador");
         h.Click("Guardar Salida");
         Assert.StartsWith("[alert] Nota vacía", h.Log.Last());
@@ -188,5 +191,12 @@ public class SalidasTests
         h.Click("Guardar Salida");
         Assert.Equal("[alert] Stock Insuficiente: No tienes suficiente 'Refresco'.", h.Log.Last());
         Assert.Empty(Esperar(db.GetSalidasPorAlmacenAsync(almacenId)));
+
+        // Una cantidad negativa cuenta como ninguna: se venden sólo las 4 piezas
+        h.RowType("ListaNota", 0, "TxtCajas", "-5");
+        h.Click("Guardar Salida");
+        var nota = Nota(db, almacenId);
+        Assert.Equal(("Mostrador", 48m), (nota.ClienteNombre, nota.Total));
+        Assert.Equal((4.0, 11.0), Stock(db, almacenId, productoId));
     }
 }

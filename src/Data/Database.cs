@@ -249,6 +249,21 @@ public class Database
     }
     public Task<int> SaveDevolucionSalidaDetalleAsync(DevolucionSalidaDetalle item) => GuardarAsync(item, item.Id);
 
+    // Lo guardado entre Iniciar y Confirmar queda junto: Deshacer lo retira si un paso falló
+    public async Task IniciarTransaccionAsync()
+    {
+        await ConexionAsync();
+        EnConexion(c => c.BeginTransaction());
+    }
+    public void ConfirmarTransaccion() => EnConexion(c => c.Commit());
+    public void DeshacerTransaccion() => EnConexion(c => c.Rollback());
+
+    private void EnConexion(Action<SQLiteConnection> accion)
+    {
+        var conexion = _db.GetConnection();
+        using (conexion.Lock()) accion(conexion);
+    }
+
     // Cierra la conexión (antes de borrar el archivo)
     public async Task CerrarConexionAsync()
     {

@@ -128,7 +128,7 @@ namespace Sistemainventario.Views
                 var inventarioActualDelAlmacen = await _database.GetInventarioPorAlmacenAsync(_almacen.Id) ?? new List<InventarioItem>();
                 int agregados = 0;
 
-                foreach (var prod in _productosDestino)
+                foreach (var prod in _productosDestino.ToList())
                 {
                     bool yaExiste = inventarioActualDelAlmacen.Any(i => i.ProductoId == prod.Id);
 

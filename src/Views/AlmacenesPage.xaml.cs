@@ -83,8 +83,9 @@ public partial class AlmacenesPage : ContentView
             // there are no warehouses.
             ListaBodegasGrid.ItemsSource = lista ?? new List<Almacen>();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            await Application.Current.MainPage.DisplayAlert("Error", "No se pudieron cargar las bodegas: " + ex.Message, "OK");
         }
     }
 }

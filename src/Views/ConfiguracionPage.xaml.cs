@@ -201,6 +201,9 @@ public partial class ConfiguracionPage : ContentView
             {
                 string destinoDbPath = Path.Combine(FileSystem.AppDataDirectory, nombreArchivoDb);
 
+                // The live file is replaced only after its connection is closed; the next query
+                // opens the restored one.
+                await _database.CerrarConexionAsync();
                 File.Copy(resultado.FullPath, destinoDbPath, true);
 
                 await Application.Current.MainPage.DisplayAlert(

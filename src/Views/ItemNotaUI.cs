@@ -10,18 +10,19 @@ public class ItemNotaUI : INotifyPropertyChanged
 {
     public Producto ProductoBase { get; set; }
 
+    // A negative amount is kept at zero, so no line moves stock the wrong way.
     private double _cantidad;
     public double Cantidad
     {
         get => _cantidad;
-        set { if (_cantidad != value) { _cantidad = value; NotificarCambios(); } }
+        set { value = Math.Max(0, value); if (_cantidad != value) { _cantidad = value; NotificarCambios(); } }
     }
 
     private double _unidades;
     public double Unidades
     {
         get => _unidades;
-        set { if (_unidades != value) { _unidades = value; NotificarCambios(); } }
+        set { value = Math.Max(0, value); if (_unidades != value) { _unidades = value; NotificarCambios(); } }
     }
 
     public decimal Subtotal

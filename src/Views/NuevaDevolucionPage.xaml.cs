@@ -23,7 +23,8 @@ public class DevolucionItemUI : System.ComponentModel.INotifyPropertyChanged
         get => _cantidadDevolverCajas;
         set
         {
-            _cantidadDevolverCajas = value;
+            // A negative amount is kept at zero, so a line can only send goods back.
+            _cantidadDevolverCajas = Math.Max(0, value);
             NotificarCambios();
         }
     }
@@ -33,7 +34,7 @@ public class DevolucionItemUI : System.ComponentModel.INotifyPropertyChanged
         get => _cantidadDevolverPiezas;
         set
         {
-            _cantidadDevolverPiezas = value;
+            _cantidadDevolverPiezas = Math.Max(0, value);
             NotificarCambios();
         }
     }
@@ -161,7 +162,7 @@ public partial class NuevaDevolucionPage : ContentPage
 
         foreach (var item in _itemsDevolucion)
         {
-            // Negative quantities are not rejected here. Only lines with a non-zero amount are
+            // The row keeps quantities at zero or above. Only lines with a non-zero amount are
             // checked and saved.
             if (item.CantidadDevolverCajas != 0 || item.CantidadDevolverPiezas != 0)
             {
@@ -170,8 +171,13 @@ public partial class NuevaDevolucionPage : ContentPage
                 // Both sides are converted to pieces. Returning 1 box and 3 pieces with 12 per box
                 // is 15 pieces, checked against the amount bought.
                 double maxPzasOriginales = (item.DetalleOriginal.Cantidad * pzasPorCaja) + item.DetalleOriginal.UnidadesSueltas;
+                // Earlier returns of this note count against what was bought, so the same goods
+                // cannot be sent back twice.
+                double pzasYaDevueltas = 0;
+                foreach (var dev in (await _database.GetDevolucionesEntradaAsync()).Where(d => d.EntradaOriginalId == _entradaOriginal.Id))
+                    pzasYaDevueltas += (await _database.GetDevolucionEntradaDetallesAsync(dev.Id)).Where(d => d.ProductoId == item.DetalleOriginal.ProductoId).Sum(d => (d.CantidadDevueltaCajas * pzasPorCaja) + d.CantidadDevueltaPiezas);
 
-                if (totalPzasDevolver > maxPzasOriginales)
+                if (totalPzasDevolver > maxPzasOriginales - pzasYaDevueltas)
                 {
                     await DisplayAlert("Error", $"No puedes devolver más de lo que compraste de '{item.NombreProducto}'.", "OK");
                     return; 

@@ -44,9 +44,9 @@ public class ItemDevolucionSalidaUI : System.ComponentModel.INotifyPropertyChang
             // Input is clamped between zero and what is still available, so the field can't go
             // negative or past the limit.
             double val = Math.Max(0, Math.Min(value, MaxCajasDisponibles));
-            // Only a real change notifies, which stops repeated updates when the clamped value is
-            // the same.
-            if (_cantidadDevolverCajas != val)
+            // A real change notifies, and so does a typed value that had to be clamped, so the
+            // field shows the value kept; the same value typed again notifies nothing.
+            if (_cantidadDevolverCajas != val || val != value)
             {
                 _cantidadDevolverCajas = val;
                 OnPropertyChanged(nameof(CantidadDevolverCajas));
@@ -67,7 +67,7 @@ public class ItemDevolucionSalidaUI : System.ComponentModel.INotifyPropertyChang
         set
         {
             double val = Math.Max(0, Math.Min(value, MaxPiezasDisponibles));
-            if (_cantidadDevolverPiezas != val)
+            if (_cantidadDevolverPiezas != val || val != value)
             {
                 _cantidadDevolverPiezas = val;
                 OnPropertyChanged(nameof(CantidadDevolverPiezas));

@@ -180,10 +180,11 @@ public partial class NuevaEntradaPage : ContentPage
 
             // The header is saved first because each detail line needs nuevaEntrada.Id, which is
             // read after this save.
+            await _database.IniciarTransaccionAsync();
             await _database.SaveEntradaAsync(nuevaEntrada);
 
-            // Lines are saved one by one after the header; if one fails, the catch shows the error
-            // while the header and any earlier lines stay saved.
+            // Lines are saved one by one after the header; if one fails, the catch undoes the
+            // header and any earlier lines and shows the error.
             foreach (var item in _itemsNota)
             {
                 var detalle = new EntradaDetalle
@@ -201,12 +202,14 @@ public partial class NuevaEntradaPage : ContentPage
 
                 await _database.SaveEntradaDetalleAsync(detalle);
             }
+            _database.ConfirmarTransaccion();
 
             await DisplayAlert("Éxito", $"Nota de entrada registrada correctamente por {nuevaEntrada.Total:C2}", "OK");
             await Navigation.PopModalAsync();
         }
         catch (Exception ex)
         {
+            _database.DeshacerTransaccion();
             await DisplayAlert("Error", $"Hubo un problema al guardar: {ex.Message}", "OK");
         }
     }
@@ -219,6 +222,8 @@ public partial class NuevaEntradaPage : ContentPage
     private void OnBuscarProveedorEntradaChanged(object sender, TextChangedEventArgs e)
     {
         if (_seleccionandoManualmente) return;
+        // Typing drops the chosen supplier, so the name in the box is the one saved.
+        _proveedorSeleccionado = null;
 
         var filtro = EntProveedorEntrada.Text?.ToLower() ?? string.Empty;
 

@@ -210,6 +210,8 @@ namespace Sistemainventario.Views
         private void OnBuscarClienteChanged(object sender, TextChangedEventArgs e)
         {
             if (_seleccionandoManualmente) return;
+            // Typing drops the chosen client, so the name in the box is the one saved.
+            _clienteSeleccionado = null;
 
             string filtro = TxtClienteNombre.Text?.ToLower() ?? string.Empty;
 
@@ -436,11 +438,11 @@ namespace Sistemainventario.Views
             private double _cantidadCajas;
             /// <summary>
             /// Each quantity change recalculates Subtotal, which the total and the saved detail
-            /// depend on.
+            /// depend on. A negative amount is kept at zero, so no line puts stock back.
             /// </summary>
-            public double CantidadCajas { get { return _cantidadCajas; } set { _cantidadCajas = value; OnPropertyChanged(nameof(CantidadCajas)); RecalcularSubtotal(); } }
+            public double CantidadCajas { get { return _cantidadCajas; } set { _cantidadCajas = Math.Max(0, value); OnPropertyChanged(nameof(CantidadCajas)); RecalcularSubtotal(); } }
             private double _cantidadPiezas;
-            public double CantidadPiezas { get { return _cantidadPiezas; } set { _cantidadPiezas = value; OnPropertyChanged(nameof(CantidadPiezas)); RecalcularSubtotal(); } }
+            public double CantidadPiezas { get { return _cantidadPiezas; } set { _cantidadPiezas = Math.Max(0, value); OnPropertyChanged(nameof(CantidadPiezas)); RecalcularSubtotal(); } }
             private decimal _subtotal;
             public decimal Subtotal { get { return _subtotal; } set { _subtotal = value; OnPropertyChanged(nameof(Subtotal)); } }
 

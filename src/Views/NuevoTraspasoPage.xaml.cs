@@ -76,7 +76,8 @@ public partial class NuevoTraspasoPage : ContentPage
             var inventarioAlmacen = await _database.GetInventarioPorAlmacenAsync(origen.Id) ?? new List<InventarioItem>();
             var todosLosProductos = await _database.GetProductosAsync() ?? new List<Producto>();
 
-            _productosDisponibles.Clear();
+            // A new list each time, so the bound list really changes and shows this warehouse.
+            _productosDisponibles = new();
             foreach (var inv in inventarioAlmacen)
             {
                 // Inventory rows whose product no longer exists in the product list are skipped

@@ -296,6 +296,8 @@ namespace Sistemainventario.Views
                     // Products are saved one by one. If a save throws, rows saved before it stay
                     // saved and control jumps to the catch.
                     await _database.SaveProductoAsync(producto);
+                    // A code new to the database counts as existing for the rows after it.
+                    if (existente == null) productosExistentes.Add(producto);
                 }
 
                 // 6. Sincronizar los proveedores: agregar o actualizar los nombres detectados (respetando datos manuales)

@@ -266,48 +266,60 @@ namespace Sistemainventario.Views
 
                 if (confirmar)
                 {
-                    // 1. Obtener los detalles de la salida para saber qué productos y cuánto se vendió
-                    var detalles = await _database.GetSalidaDetallesAsync(salidaSeleccionada.Id) ?? new List<SalidaDetalle>();
-
-                    // 2. Ejecutar la DEVOLUCIÓN DE STOCK (Sumar de regreso a las cajas y piezas)
-                    foreach (var det in detalles)
+                    // The stock and the status are kept together: a failure undoes both, so a
+                    // retry does not restore the stock twice.
+                    try
                     {
-                        // Stock is looked up in the note's own warehouse, not the one chosen in
-                        // the picker, so the goods go back where they left from. A product with no
-                        // inventory row is skipped and its quantity is not restored anywhere.
-                        var itemInv = await _database.GetInventarioItemAsync(salidaSeleccionada.AlmacenId, det.ProductoId);
-                        if (itemInv != null)
+                        await _database.IniciarTransaccionAsync();
+                        // 1. Obtener los detalles de la salida para saber qué productos y cuánto se vendió
+                        var detalles = await _database.GetSalidaDetallesAsync(salidaSeleccionada.Id) ?? new List<SalidaDetalle>();
+
+                        // 2. Ejecutar la DEVOLUCIÓN DE STOCK (Sumar de regreso a las cajas y piezas)
+                        foreach (var det in detalles)
                         {
-                            // A zero or negative pieces-per-box on the line would make the
-                            // division and modulo below meaningless, so it falls back to 1, which
-                            // treats every box as a single piece.
-                            double piezasPorCaja = det.PiezasPorCaja > 0 ? det.PiezasPorCaja : 1;
+                            // Stock is looked up in the note's own warehouse, not the one chosen in
+                            // the picker, so the goods go back where they left from. A product with no
+                            // inventory row is skipped and its quantity is not restored anywhere.
+                            var itemInv = await _database.GetInventarioItemAsync(salidaSeleccionada.AlmacenId, det.ProductoId);
+                            if (itemInv != null)
+                            {
+                                // A zero or negative pieces-per-box on the line would make the
+                                // division and modulo below meaningless, so it falls back to 1, which
+                                // treats every box as a single piece.
+                                double piezasPorCaja = det.PiezasPorCaja > 0 ? det.PiezasPorCaja : 1;
 
-                            // Calcular el stock total de regreso para evitar división entera por cero en C#
-                            double stockTotalRestauradoEnPiezas = (itemInv.StockPaquetes * piezasPorCaja) + itemInv.StockPiezas;
-                            // Both stock and the cancelled quantity are flattened to loose pieces
-                            // with the same per-box count, so boxes and pieces can be added in one
-                            // unit before splitting back. Example: 3 boxes + 2 pieces in stock, 1
-                            // box + 5 pieces cancelled, 6 per box: 20 + 11 = 31 pieces.
-                            double cantidadCanceladaEnPiezas = (det.CantidadCajas * piezasPorCaja) + det.CantidadPiezas;
+                                // Calcular el stock total de regreso para evitar división entera por cero en C#
+                                double stockTotalRestauradoEnPiezas = (itemInv.StockPaquetes * piezasPorCaja) + itemInv.StockPiezas;
+                                // Both stock and the cancelled quantity are flattened to loose pieces
+                                // with the same per-box count, so boxes and pieces can be added in one
+                                // unit before splitting back. Example: 3 boxes + 2 pieces in stock, 1
+                                // box + 5 pieces cancelled, 6 per box: 20 + 11 = 31 pieces.
+                                double cantidadCanceladaEnPiezas = (det.CantidadCajas * piezasPorCaja) + det.CantidadPiezas;
 
-                            double totalNuevoEnPiezas = stockTotalRestauradoEnPiezas + cantidadCanceladaEnPiezas;
+                                double totalNuevoEnPiezas = stockTotalRestauradoEnPiezas + cantidadCanceladaEnPiezas;
 
-                            // Redistribuir en cajas y piezas (sobrantes)
-                            itemInv.StockPaquetes = System.Math.Floor(totalNuevoEnPiezas / piezasPorCaja);
-                            itemInv.StockPiezas = totalNuevoEnPiezas % piezasPorCaja;
+                                // Redistribuir en cajas y piezas (sobrantes)
+                                itemInv.StockPaquetes = System.Math.Floor(totalNuevoEnPiezas / piezasPorCaja);
+                                itemInv.StockPiezas = totalNuevoEnPiezas % piezasPorCaja;
 
-                            await _database.SaveInventarioItemAsync(itemInv);
+                                await _database.SaveInventarioItemAsync(itemInv);
+                            }
                         }
+
+                        // 3. Marcar la salida como cancelada en la base de datos local
+                        salidaSeleccionada.Estado = "Cancelada";
+                        salidaSeleccionada.IsCancelada = true;
+                        await _database.SaveSalidaAsync(salidaSeleccionada);
+                        _database.ConfirmarTransaccion();
+
+                        await FiltrarSalidas();
+                        await Application.Current.MainPage.DisplayAlert("Éxito", "La salida ha sido cancelada y el inventario regresó a la bodega.", "OK");
                     }
-
-                    // 3. Marcar la salida como cancelada en la base de datos local
-                    salidaSeleccionada.Estado = "Cancelada";
-                    salidaSeleccionada.IsCancelada = true;
-                    await _database.SaveSalidaAsync(salidaSeleccionada);
-
-                    await FiltrarSalidas();
-                    await Application.Current.MainPage.DisplayAlert("Éxito", "La salida ha sido cancelada y el inventario regresó a la bodega.", "OK");
+                    catch (Exception ex)
+                    {
+                        _database.DeshacerTransaccion();
+                        await Application.Current.MainPage.DisplayAlert("Error", "No se pudo cancelar la salida: " + ex.Message, "OK");
+                    }
                 }
             }
         }

@@ -97,6 +97,7 @@ public partial class TraspasosPage : ContentView
             {
                 try
                 {
+                    await _database.IniciarTransaccionAsync();
                     var detalles = await _database.GetTraspasoDetallesAsync(traspaso.Id);
                     
                     foreach (var det in detalles)
@@ -136,10 +137,12 @@ public partial class TraspasosPage : ContentView
                         }
                     }
 
-                    // The status changes only after every detail has been saved, so an exception
-                    // inside the loop leaves the transfer as Pendiente.
+                    // The status changes only after every detail has been saved, and all of it is
+                    // kept together: an exception inside the loop undoes the lines already moved
+                    // and leaves the transfer as Pendiente.
                     traspaso.Estado = "Aprobado";
                     await _database.SaveTraspasoAsync(traspaso);
+                    _database.ConfirmarTransaccion();
 
                     // Reloading replaces the shown list with the full one, so any typed filter is
                     // no longer applied until a search box changes.
@@ -148,6 +151,7 @@ public partial class TraspasosPage : ContentView
                 }
                 catch (Exception ex)
                 {
+                    _database.DeshacerTransaccion();
                     await Application.Current.MainPage.DisplayAlert("Error", "Ocurrió un problema al afectar el inventario: " + ex.Message, "OK");
                 }
             }
