@@ -8,7 +8,7 @@ using static Tests.Start;
 
 namespace Tests;
 
-// Trabajos 5 a 7: almacenes, productos e inventario, desde el arranque del programa.
+// Almacenes, productos e inventario, desde el arranque del programa.
 public class InventarioTests
 {
     // Un almacén y dos productos guardados por la Database del programa.

@@ -14,7 +14,7 @@ public class TraspasosContactosConfigTests
 {
     static bool Alerta(Host h, string inicio) => h.Log.Any(l => l.StartsWith("[alert] " + inicio));
 
-    // ---- Traspasos (job 10) ----
+    // ---- Traspasos ----
 
     // Norte tiene 5 cajas y 6 piezas de Aceite; Sur tiene su registro vacío.
     static (Host h, Database db, int norte, int sur, int aceite) PrepararTraspasos()
@@ -116,7 +116,7 @@ public class TraspasosContactosConfigTests
         Assert.Empty(Esperar(db.GetTraspasosAsync()));
     }
 
-    // ---- Clientes y proveedores (job 11) ----
+    // ---- Clientes y proveedores ----
 
     static void Formulario(Host h, string nombre, string telefono)
     {
@@ -199,7 +199,7 @@ public class TraspasosContactosConfigTests
         Assert.Equal("Distribuidora Sur", wb.Worksheet("Proveedores").Cell(2, 2).GetString());
     }
 
-    // ---- Configuración (job 12) ----
+    // ---- Configuración ----
 
     [Fact]
     public void Configuracion_CuentaTemaColorLicenciaRespaldoImportacionYEnlaces()

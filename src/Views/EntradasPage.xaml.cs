@@ -19,7 +19,7 @@ public partial class EntradasPage : ContentView
     private readonly Database _database;
     private List<Almacen> _almacenes = new();
     private List<Entrada> _entradasActuales = new();
-    private List<DevolucionEntrada> _devolucionesActuales = new(); // ✅ NUEVO: Lista de devoluciones
+    private List<DevolucionEntrada> _devolucionesActuales = new(); // ✅ Lista de devoluciones
 
     public EntradasPage(Database database)
     {
@@ -232,7 +232,7 @@ public partial class EntradasPage : ContentView
         }
     }
 
-    // ✅ EVENTO NUEVO: Lanzar ventana de devolución
+    // ✅ Lanzar ventana de devolución
     private async void OnDevolverEntradaClicked(object sender, EventArgs e)
     {
         if (sender is not Button btn) return;
@@ -371,7 +371,7 @@ public partial class EntradasPage : ContentView
                     // value.
                     hoja.Columns().AdjustToContents();
                 }
-                else // Estructura para Devoluciones (Requerimiento 2)
+                else // Estructura para Devoluciones
                 {
                     hoja = workbook.Worksheets.Add("Devoluciones");
                     hoja.Cell(1, 1).Value = "Folio Devolución";

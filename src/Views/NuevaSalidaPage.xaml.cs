@@ -78,7 +78,7 @@ namespace Sistemainventario.Views
         
 
         // ==========================================
-        // PARTE 1: CARGAR LA IZQUIERDA
+        // CARGAR LA IZQUIERDA
         // ==========================================
         private async Task CargarCatalogo()
         {
@@ -148,7 +148,7 @@ namespace Sistemainventario.Views
         }
 
         // ==========================================
-        // PARTE 2: ARRASTRAR Y SOLTAR (DROP ZONE)
+        // ARRASTRAR Y SOLTAR (DROP ZONE)
         // ==========================================
         private void OnDragStarting(object sender, DragStartingEventArgs e)
         {
@@ -205,7 +205,7 @@ namespace Sistemainventario.Views
         private async void OnCancelarClicked(object sender, EventArgs e) => await Navigation.PopModalAsync();
 
         // ==========================================
-        // PARTE EXTRA: SUGERENCIAS DE CLIENTES
+        // SUGERENCIAS DE CLIENTES
         // ==========================================
         private void OnBuscarClienteChanged(object sender, TextChangedEventArgs e)
         {
@@ -268,7 +268,7 @@ namespace Sistemainventario.Views
         }
 
         // ==========================================
-        // PARTE 3: GUARDAR LA NOTA Y APLICAR INVENTARIO
+        // GUARDAR LA NOTA Y APLICAR INVENTARIO
         // ==========================================
         private async void OnGuardarSalidaClicked(object sender, EventArgs e)
         {

@@ -144,7 +144,7 @@ namespace Sistemainventario.Views
             }
         }
 
-        // 🚀 NUEVO MÉTODO PARA EL BOTÓN "VER" (Envía a DetalleSalidaPage)
+        // 🚀 MÉTODO PARA EL BOTÓN "VER" (Envía a DetalleSalidaPage)
         private async void OnVerDetallesClicked(object sender, EventArgs e)
         {
             if (sender is Button btn && btn.CommandParameter is Salida registro)
@@ -189,7 +189,7 @@ namespace Sistemainventario.Views
         }
 
         // =========================================================================
-        // 🚀 NUEVO: MÉTODO PARA EL BOTÓN AMARILLO "DETALLES" (Pestaña 1)
+        // 🚀 MÉTODO PARA EL BOTÓN AMARILLO "DETALLES" (Pestaña 1)
         // =========================================================================
         private async void OnVerDetallesDevolucionSalidaClicked(object sender, EventArgs e)
         {
@@ -209,7 +209,7 @@ namespace Sistemainventario.Views
         }
 
         // =========================================================================
-        // 🚀 NUEVO: MÉTODO PARA EL BOTÓN ABONOS (Abre AbonosPage)
+        // 🚀 MÉTODO PARA EL BOTÓN ABONOS (Abre AbonosPage)
         // =========================================================================
         private async void OnAbonarClicked(object sender, EventArgs e)
         {
