@@ -267,10 +267,10 @@ namespace Sistemainventario.Views
                 }
 
 #if WINDOWS
-                var mauiWindow = Application.Current?.MainPage?.Window?.Handler?.PlatformView as Microsoft.UI.Xaml.Window;
-                if (mauiWindow != null)
+                var nativeWindow = Application.Current?.MainPage?.Window?.Handler?.PlatformView as Microsoft.UI.Xaml.Window;
+                if (nativeWindow != null)
                 {
-                    IntPtr hwnd = WinRT.Interop.WindowNative.GetWindowHandle(mauiWindow);
+                    IntPtr hwnd = WinRT.Interop.WindowNative.GetWindowHandle(nativeWindow);
                     var savePicker = new Windows.Storage.Pickers.FileSavePicker();
                     WinRT.Interop.InitializeWithWindow.Initialize(savePicker, hwnd);
 

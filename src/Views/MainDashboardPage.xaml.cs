@@ -88,14 +88,14 @@ public partial class MainDashboardPage : ContentPage
         ResetBorderStyle(MenuClientesProveedores);
         ResetBorderStyle(MenuConfiguracion);
 
-        activeBorder.BackgroundColor = _colorAzulActivo;
+        activeBorder.BackgroundColor = _colorActivo;
         if (activeBorder.Content is Label lblActive)
         {
             lblActive.TextColor = Colors.White;
         }
     }
 
-    private readonly Color _colorAzulActivo = Color.FromArgb("#351651");
+    private readonly Color _colorActivo = Color.FromArgb("#351651");
 
     /// <summary>
     /// Restores the light and dark theme text colour, so an inactive label follows the app theme

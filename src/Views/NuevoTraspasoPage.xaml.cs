@@ -103,8 +103,8 @@ public partial class NuevoTraspasoPage : ContentPage
     // --- 🔥 LÓGICA DE DRAG AND DROP ---
     private void OnDragStarting(object sender, DragStartingEventArgs e)
     {
-        var btn = sender as Microsoft.Maui.Controls.View;
-        if (btn?.BindingContext is ProductoInventarioUI prod)
+        var vista = sender as Microsoft.Maui.Controls.View;
+        if (vista?.BindingContext is ProductoInventarioUI prod)
         {
             // Importante: Guardamos solo el Producto Base para que no detecte la clase UI duplicada
             e.Data.Properties.Add("ProductoArrastrado", prod.ProductoBase);

@@ -199,7 +199,7 @@ public partial class TraspasosPage : ContentView
             }
 
             string nombreArchivo = $"Reporte_Traspasos_{DateTime.Now:ddMMyyyy}.xlsx";
-            string pathExterno = Path.Combine(FileSystem.CacheDirectory, nombreArchivo);
+            string rutaTemp = Path.Combine(FileSystem.CacheDirectory, nombreArchivo);
             using (var wb = new XLWorkbook())
             {
                 var ws = wb.Worksheets.Add("Traspasos");
@@ -255,7 +255,7 @@ public partial class TraspasosPage : ContentView
                     }
                 }
                 ws.Columns().AdjustToContents();
-                wb.SaveAs(pathExterno);
+                wb.SaveAs(rutaTemp);
             }
 
             // The save picker needs the native WinUI window. When the platform view is not one, no
@@ -281,7 +281,7 @@ public partial class TraspasosPage : ContentView
                     // The workbook is built in the cache directory and then copied into the picked
                     // file, because the picker returns a storage file rather than a path ClosedXML
                     // can save to.
-                    using var stream = File.OpenRead(pathExterno);
+                    using var stream = File.OpenRead(rutaTemp);
                     using var targetStream = await archivoGuardado.OpenStreamForWriteAsync();
                     // Truncates the target first so that, when the picked file already exists and
                     // is longer, none of its old bytes remain after the copy.
