@@ -1,3 +1,4 @@
+using System.Linq.Expressions;
 using SQLite;
 using Sistemainventario.Models;
 
@@ -46,6 +47,12 @@ public class Database
         return await db.Table<T>().ToListAsync();
     }
 
+    private async Task<List<T>> DondeAsync<T>(Expression<Func<T, bool>> filtro) where T : new()
+    {
+        var db = await ConexionAsync();
+        return await db.Table<T>().Where(filtro).ToListAsync();
+    }
+
     // Almacenes
     public Task<List<Almacen>> GetAlmacenesAsync() => TodosAsync<Almacen>();
     public Task<int> SaveAlmacenAsync(Almacen item) => GuardarAsync(item, item.Id);
@@ -62,11 +69,7 @@ public class Database
     public Task<int> DeleteProductoAsync(Producto item) => BorrarAsync(item);
 
     // Inventario
-    public async Task<List<InventarioItem>> GetInventarioPorAlmacenAsync(int almacenId)
-    {
-        var db = await ConexionAsync();
-        return await db.Table<InventarioItem>().Where(i => i.AlmacenId == almacenId).ToListAsync();
-    }
+    public Task<List<InventarioItem>> GetInventarioPorAlmacenAsync(int almacenId) => DondeAsync<InventarioItem>(i => i.AlmacenId == almacenId);
     public async Task<InventarioItem?> GetInventarioItemAsync(int almacenId, int productoId)
     {
         var db = await ConexionAsync();
@@ -107,33 +110,20 @@ public class Database
 
     // Entradas (compras)
     public Task<List<Entrada>> GetEntradasAsync() => TodosAsync<Entrada>();
-    public async Task<List<Entrada>> GetEntradasPorAlmacenAsync(int almacenId)
-    {
-        var db = await ConexionAsync();
-        return await db.Table<Entrada>().Where(e => e.AlmacenId == almacenId).ToListAsync();
-    }
+    public Task<List<Entrada>> GetEntradasPorAlmacenAsync(int almacenId) => DondeAsync<Entrada>(e => e.AlmacenId == almacenId);
     public Task<int> SaveEntradaAsync(Entrada item) => GuardarAsync(item, item.Id);
-    public async Task<List<EntradaDetalle>> GetEntradaDetallesAsync(int entradaId)
-    {
-        var db = await ConexionAsync();
-        return await db.Table<EntradaDetalle>().Where(d => d.EntradaId == entradaId).ToListAsync();
-    }
+    public Task<List<EntradaDetalle>> GetEntradaDetallesAsync(int entradaId) => DondeAsync<EntradaDetalle>(d => d.EntradaId == entradaId);
     public Task<int> SaveEntradaDetalleAsync(EntradaDetalle item) => GuardarAsync(item, item.Id);
-    public async Task<List<AbonoEntrada>> GetAbonosEntradaAsync(int entradaId)
-    {
-        var db = await ConexionAsync();
-        return await db.Table<AbonoEntrada>().Where(a => a.EntradaId == entradaId).ToListAsync();
-    }
+    public Task<List<AbonoEntrada>> GetAbonosEntradaAsync(int entradaId) => DondeAsync<AbonoEntrada>(a => a.EntradaId == entradaId);
     public Task<int> SaveAbonoEntradaAsync(AbonoEntrada item) => GuardarAsync(item, item.Id);
 
     // Compras del almacén con el producto que no están pendientes
     public async Task<List<(Entrada, EntradaDetalle)>> GetHistorialEntradasAsync(int almacenId, int productoId)
     {
-        var db = await ConexionAsync();
-        var entradas = (await db.Table<Entrada>().Where(e => e.AlmacenId == almacenId).ToListAsync())
+        var entradas = (await GetEntradasPorAlmacenAsync(almacenId))
             .Where(e => e.Estado != "Pendiente")
             .ToDictionary(e => e.Id);
-        var detalles = await db.Table<EntradaDetalle>().Where(d => d.ProductoId == productoId).ToListAsync();
+        var detalles = await DondeAsync<EntradaDetalle>(d => d.ProductoId == productoId);
         return detalles.Where(d => entradas.ContainsKey(d.EntradaId))
             .Select(d => (entradas[d.EntradaId], d))
             .ToList();
@@ -148,39 +138,25 @@ public class Database
 
     public async Task<bool> ProveedorTieneCuentasPorPagarAsync(string nombre)
     {
-        var db = await ConexionAsync();
-        var entradas = await db.Table<Entrada>().Where(e => e.Proveedor == nombre).ToListAsync();
+        var entradas = await DondeAsync<Entrada>(e => e.Proveedor == nombre);
         return entradas.Any(e => e.Estado != "Cancelada" && !e.IsCancelada && e.SaldoPendiente > 0);
     }
 
     // Salidas (ventas)
     public Task<List<Salida>> GetSalidasAsync() => TodosAsync<Salida>();
-    public async Task<List<Salida>> GetSalidasPorAlmacenAsync(int almacenId)
-    {
-        var db = await ConexionAsync();
-        return await db.Table<Salida>().Where(s => s.AlmacenId == almacenId).ToListAsync();
-    }
+    public Task<List<Salida>> GetSalidasPorAlmacenAsync(int almacenId) => DondeAsync<Salida>(s => s.AlmacenId == almacenId);
     public Task<int> SaveSalidaAsync(Salida item) => GuardarAsync(item, item.Id);
-    public async Task<List<SalidaDetalle>> GetSalidaDetallesAsync(int salidaId)
-    {
-        var db = await ConexionAsync();
-        return await db.Table<SalidaDetalle>().Where(d => d.SalidaId == salidaId).ToListAsync();
-    }
+    public Task<List<SalidaDetalle>> GetSalidaDetallesAsync(int salidaId) => DondeAsync<SalidaDetalle>(d => d.SalidaId == salidaId);
     public Task<int> SaveSalidaDetalleAsync(SalidaDetalle item) => GuardarAsync(item, item.Id);
-    public async Task<List<AbonoSalida>> GetAbonosSalidaAsync(int salidaId)
-    {
-        var db = await ConexionAsync();
-        return await db.Table<AbonoSalida>().Where(a => a.SalidaId == salidaId).ToListAsync();
-    }
+    public Task<List<AbonoSalida>> GetAbonosSalidaAsync(int salidaId) => DondeAsync<AbonoSalida>(a => a.SalidaId == salidaId);
     public Task<int> SaveAbonoSalidaAsync(AbonoSalida item) => GuardarAsync(item, item.Id);
 
     // Ventas del almacén con el producto (las canceladas las revierte el Kardex)
     public async Task<List<(Salida, SalidaDetalle)>> GetHistorialSalidasAsync(int almacenId, int productoId)
     {
-        var db = await ConexionAsync();
-        var salidas = (await db.Table<Salida>().Where(s => s.AlmacenId == almacenId).ToListAsync())
+        var salidas = (await GetSalidasPorAlmacenAsync(almacenId))
             .ToDictionary(s => s.Id);
-        var detalles = await db.Table<SalidaDetalle>().Where(d => d.ProductoId == productoId).ToListAsync();
+        var detalles = await DondeAsync<SalidaDetalle>(d => d.ProductoId == productoId);
         return detalles.Where(d => salidas.ContainsKey(d.SalidaId))
             .Select(d => (salidas[d.SalidaId], d))
             .ToList();
@@ -195,8 +171,7 @@ public class Database
 
     public async Task<bool> ClienteTieneAdeudosAsync(string nombre)
     {
-        var db = await ConexionAsync();
-        var salidas = await db.Table<Salida>().Where(s => s.ClienteNombre == nombre).ToListAsync();
+        var salidas = await DondeAsync<Salida>(s => s.ClienteNombre == nombre);
         return salidas.Any(s => s.Estado != "Cancelada" && !s.IsCancelada && s.SaldoPendiente > 0);
     }
 
@@ -205,8 +180,7 @@ public class Database
     {
         var hoy = DateTime.Today;
         var desde = hoy.AddDays(-6);
-        var db = await ConexionAsync();
-        var salidas = (await db.Table<Salida>().Where(s => s.Fecha >= desde).ToListAsync())
+        var salidas = (await DondeAsync<Salida>(s => s.Fecha >= desde))
             .Where(s => s.Estado != "Cancelada" && !s.IsCancelada)
             .ToList();
         var lista = new List<(string, float)>();
@@ -222,31 +196,19 @@ public class Database
     // Traspasos
     public Task<List<Traspaso>> GetTraspasosAsync() => TodosAsync<Traspaso>();
     public Task<int> SaveTraspasoAsync(Traspaso item) => GuardarAsync(item, item.Id);
-    public async Task<List<TraspasoDetalle>> GetTraspasoDetallesAsync(int traspasoId)
-    {
-        var db = await ConexionAsync();
-        return await db.Table<TraspasoDetalle>().Where(d => d.TraspasoId == traspasoId).ToListAsync();
-    }
+    public Task<List<TraspasoDetalle>> GetTraspasoDetallesAsync(int traspasoId) => DondeAsync<TraspasoDetalle>(d => d.TraspasoId == traspasoId);
     public Task<int> SaveTraspasoDetalleAsync(TraspasoDetalle item) => GuardarAsync(item, item.Id);
 
     // Devoluciones a proveedor
     public Task<List<DevolucionEntrada>> GetDevolucionesEntradaAsync() => TodosAsync<DevolucionEntrada>();
     public Task<int> SaveDevolucionEntradaAsync(DevolucionEntrada item) => GuardarAsync(item, item.Id);
-    public async Task<List<DevolucionEntradaDetalle>> GetDevolucionEntradaDetallesAsync(int devolucionId)
-    {
-        var db = await ConexionAsync();
-        return await db.Table<DevolucionEntradaDetalle>().Where(d => d.DevolucionEntradaId == devolucionId).ToListAsync();
-    }
+    public Task<List<DevolucionEntradaDetalle>> GetDevolucionEntradaDetallesAsync(int devolucionId) => DondeAsync<DevolucionEntradaDetalle>(d => d.DevolucionEntradaId == devolucionId);
     public Task<int> SaveDevolucionEntradaDetalleAsync(DevolucionEntradaDetalle item) => GuardarAsync(item, item.Id);
 
     // Devoluciones de clientes
     public Task<List<DevolucionSalida>> GetDevolucionesSalidaAsync() => TodosAsync<DevolucionSalida>();
     public Task<int> SaveDevolucionSalidaAsync(DevolucionSalida item) => GuardarAsync(item, item.Id);
-    public async Task<List<DevolucionSalidaDetalle>> GetDevolucionSalidaDetallesAsync(int devolucionId)
-    {
-        var db = await ConexionAsync();
-        return await db.Table<DevolucionSalidaDetalle>().Where(d => d.DevolucionSalidaId == devolucionId).ToListAsync();
-    }
+    public Task<List<DevolucionSalidaDetalle>> GetDevolucionSalidaDetallesAsync(int devolucionId) => DondeAsync<DevolucionSalidaDetalle>(d => d.DevolucionSalidaId == devolucionId);
     public Task<int> SaveDevolucionSalidaDetalleAsync(DevolucionSalidaDetalle item) => GuardarAsync(item, item.Id);
 
     // Lo guardado entre Iniciar y Confirmar queda junto: Deshacer lo retira si un paso falló
