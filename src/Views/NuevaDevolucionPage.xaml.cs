@@ -160,6 +160,12 @@ public partial class NuevaDevolucionPage : ContentPage
             return;
         }
 
+        // Earlier returns of this note count against what was bought, so the same goods cannot be
+        // sent back twice. Their lines are read once for every row below.
+        var yaDevueltos = new List<DevolucionEntradaDetalle>();
+        foreach (var dev in (await _database.GetDevolucionesEntradaAsync()).Where(d => d.EntradaOriginalId == _entradaOriginal.Id))
+            yaDevueltos.AddRange(await _database.GetDevolucionEntradaDetallesAsync(dev.Id));
+
         foreach (var item in _itemsDevolucion)
         {
             // The row keeps quantities at zero or above. Only lines with a non-zero amount are
@@ -171,11 +177,7 @@ public partial class NuevaDevolucionPage : ContentPage
                 // Both sides are converted to pieces. Returning 1 box and 3 pieces with 12 per box
                 // is 15 pieces, checked against the amount bought.
                 double maxPzasOriginales = (item.DetalleOriginal.Cantidad * pzasPorCaja) + item.DetalleOriginal.UnidadesSueltas;
-                // Earlier returns of this note count against what was bought, so the same goods
-                // cannot be sent back twice.
-                double pzasYaDevueltas = 0;
-                foreach (var dev in (await _database.GetDevolucionesEntradaAsync()).Where(d => d.EntradaOriginalId == _entradaOriginal.Id))
-                    pzasYaDevueltas += (await _database.GetDevolucionEntradaDetallesAsync(dev.Id)).Where(d => d.ProductoId == item.DetalleOriginal.ProductoId).Sum(d => (d.CantidadDevueltaCajas * pzasPorCaja) + d.CantidadDevueltaPiezas);
+                double pzasYaDevueltas = yaDevueltos.Where(d => d.ProductoId == item.DetalleOriginal.ProductoId).Sum(d => (d.CantidadDevueltaCajas * pzasPorCaja) + d.CantidadDevueltaPiezas);
 
                 if (totalPzasDevolver > maxPzasOriginales - pzasYaDevueltas)
                 {
