@@ -227,12 +227,10 @@ public partial class NuevaEntradaPage : ContentPage
 
         var filtro = EntProveedorEntrada.Text?.ToLower() ?? string.Empty;
 
-        // Clearing the supplier box also drops any previous selection and shows the full catalog
-        // again.
+        // Clearing the supplier box shows the full catalog again.
         if (string.IsNullOrWhiteSpace(filtro))
         {
             ListaSugerenciasProveedoresEntrada.IsVisible = false;
-            _proveedorSeleccionado = null;
             FiltrarCatalogoPorProveedor(string.Empty);
             return;
         }

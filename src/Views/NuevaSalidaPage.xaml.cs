@@ -218,9 +218,6 @@ namespace Sistemainventario.Views
             if (string.IsNullOrWhiteSpace(filtro))
             {
                 ListaSugerenciasClientes.IsVisible = false;
-                // Clearing the box drops the chosen client, so the typed name is used from then
-                // on.
-                _clienteSeleccionado = null;
                 return;
             }
 
